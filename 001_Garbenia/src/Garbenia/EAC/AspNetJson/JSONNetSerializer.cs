@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using System.Xml.Serialization;
+
+namespace Garbenia.EAC.AspNetJson
+{
+    /// <summary>
+    /// Abstracts a JSON library behind plain types so callers avoid a direct Newtonsoft dependency.
+    /// </summary>
+    public interface IJSONSerializer
+    {
+        T Deserialize<T>(string jsonString);
+        object Deserialize(string jsonString, Type expectedType);
+        T[] DeserializeArray<T>(string jsonString);
+        string Serialize(object target);
+        string Serialize(object target, params IJSONConverter[] converters);
+        void Serialize(object target, TextWriter writer, params IJSONConverter[] converters);
+    }
+
+    /// <summary>
+    /// A custom converter: CanHandle selects the types it handles, then ReadJson and Write convert
+    /// them in each direction.
+    /// </summary>
+    public interface IJSONConverter
+    {
+        bool CanHandle(Type type);
+        object ReadJson(IJSONReader reader, Type objectType);
+        void Write(IJSONWriter writer, object value);
+    }
+
+    /// <summary>
+    /// A read-only cursor over JSON tokens, shaped like Newtonsoft's JsonReader.
+    /// </summary>
+    public interface IJSONReader
+    {
+        int Depth { get; }
+        char QuoteChar { get; }
+        object Value { get; }
+        Type ValueType { get; }
+
+        void Close();
+        bool Read();
+        void Skip();
+    }
+
+    /// <summary>
+    /// Mirrors JsonWriter; the typed WriteValue overloads avoid boxing common primitives.
+    /// </summary>
+    public interface IJSONWriter
+    {
+        void WriteEnd();
+        void WriteEndArray();
+        void WriteEndObject();
+        void WriteNull();
+        void WritePropertyName(string name);
+        void WriteRaw(string javaScript);
+        void WriteStartArray();
+        void WriteStartObject();
+        void WriteUndefined();
+        void WriteValue(bool value);
+        void WriteValue(DateTime value);
+        void WriteValue(decimal value);
+        void WriteValue(float value);
+        void WriteValue(int value);
+        void WriteValue(long value);
+        void WriteValue(object value);
+        void WriteValue(short value);
+        void WriteValue(string value);
+    }
+
+}

@@ -1,0 +1,12 @@
+namespace IntellimAccess.Api.Contracts 
+{
+    /// <summary>
+    /// Empty contract; it carries no members.
+    /// </summary>
+    public class SchedulesContract
+    {
+        public SchedulesContract()
+        {
+        }
+    }
+}

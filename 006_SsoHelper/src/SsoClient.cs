@@ -1,0 +1,55 @@
+using log4net;
+using IdentityModel;
+using IdentityModel.Client;
+using System.IdentityModel.Tokens;
+using System.Security.Claims;
+
+namespace SsoHelper
+{
+  public class SsoClient : ISsoClient
+  {
+    private static readonly ILog _log = LogManager.GetLogger(typeof(SsoClient));
+
+    private SsoApiConfiguration _ssoConfig;
+    public SsoApiConfiguration SsoConfig
+    {
+      get
+      {
+        // Lazily creates empty settings, so SsoConfig is never null but its values may be.
+        if (_ssoConfig == null)
+        {
+          _ssoConfig = new SsoApiConfiguration();
+        }
+        return _ssoConfig;
+      }
+      set
+      {
+        _ssoConfig = value;
+      }
+    }
+
+    public string GetToken(string username, string password)
+    {
+      string accessToken = string.Empty;
+      TokenClient tokenClient = new TokenClient(SsoConfig.SsoTokenUri, SsoConfig.SsoClientId, SsoConfig.SsoSecret);
+      // Blocks on the async call with .Result, so a failure surfaces as an AggregateException
+      // rather than a null response.
+      var tokenResponse = tokenClient.RequestResourceOwnerPasswordAsync(username, password,
+        "api_access"
+      ).Result;
+
+      // Null response or empty token both mean failure; the caller then gets an empty string,
+      // never null.
+      if (string.IsNullOrEmpty(tokenResponse?.AccessToken))
+      {
+        _log.WarnFormat("GetToken could not get token for {0} [client id: {1}, token url: {2}]", username, SsoConfig.SsoClientId, SsoConfig.SsoTokenUri);
+      }
+      else
+      {
+        accessToken = tokenResponse.AccessToken;
+      }
+
+      return accessToken;
+    }
+  }
+}

@@ -1,0 +1,27 @@
+using System;
+using System.Web;
+
+#pragma warning disable 693
+
+namespace Garbenia.EAC.WebSerializer
+{
+    /// <summary>
+    /// Forward-only token reader given to converters.
+    /// </summary>
+    public interface IJSONReader
+    {
+        int Depth { get; }
+
+        char QuoteChar { get; }
+
+        object Value { get; }
+
+        Type ValueType { get; }
+
+        void Close();
+
+        bool Read();
+
+        void Skip();
+    }
+}
