@@ -31,10 +31,10 @@ namespace SsoHelper
     public string GetToken(string username, string password)
     {
       string accessToken = string.Empty;
-      TokenClient tokenClient = new TokenClient(SsoConfig.SsoTokenUri, SsoConfig.SsoClientId, SsoConfig.SsoSecret);
+      TokenClient tokenClient = new TokenClient(new System.Net.Http.HttpClient(), new TokenClientOptions { Address = SsoConfig.SsoTokenUri, ClientId = SsoConfig.SsoClientId, ClientSecret = SsoConfig.SsoSecret });
       // Blocks on the async call with .Result, so a failure surfaces as an AggregateException
       // rather than a null response.
-      var tokenResponse = tokenClient.RequestResourceOwnerPasswordAsync(username, password,
+      var tokenResponse = tokenClient.RequestPasswordTokenAsync(username, password,
         "api_access"
       ).Result;
 

@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using JSONNetSerializer = Garbenia.EAC.AspNetJson.JSONNetSerializer;
 
 namespace Garbenia.EAC.WebSerializer
 {
@@ -70,6 +71,11 @@ namespace Garbenia.EAC.WebSerializer
             return Deserialize<T>(json, SerializeFormat.Json);
         }
 
+        public string Serialize(object o)
+        {
+            return Serialize(o, SerializeFormat.Json);
+        }
+
         public string Serialize(object o, SerializeFormat format)
         {
             return Serialize(o, format, Encoding.UTF8);
@@ -127,6 +133,11 @@ namespace Garbenia.EAC.WebSerializer
                 default:
                     throw new Exception("Deserializer doesn't support " + format.ToString());
             }
+        }
+
+        public T Deserialize<T>(string s) where T : class
+        {
+            return Deserialize<T>(s, SerializeFormat.Json);
         }
 
         public T Deserialize<T>(XmlNode xml) where T : class

@@ -1,8 +1,11 @@
 using System;
 using System.IO;
+using System.Text;
+using System.Xml;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Serialization;
 using System.Xml.Serialization;
 
 namespace Garbenia.EAC.AspNetJson
@@ -71,4 +74,50 @@ namespace Garbenia.EAC.AspNetJson
         void WriteValue(string value);
     }
 
+    /// <summary>
+    /// The Newtonsoft-backed serializer both WebSerializers use. XML goes through JSON: the object
+    /// is written under an element named Xml, and arrays carry json:Array so a list of one item
+    /// reads back as a list.
+    /// </summary>
+    public class JSONNetSerializer
+    {
+        private const string XmlRootName = "WebSerializerXmlContainer";
+
+        public string Serialize(object o, NamingStrategy naming = null)
+        {
+            return JsonConvert.SerializeObject(o, Settings(naming));
+        }
+
+        public T Deserialize<T>(string s, NamingStrategy naming = null)
+        {
+            return JsonConvert.DeserializeObject<T>(s, Settings(naming));
+        }
+
+        public string XmlSerialize(object o, Encoding encoding)
+        {
+            XmlDocument doc = JsonConvert.DeserializeXmlNode(Serialize(new { Xml = o }), XmlRootName, true);
+            doc.InsertBefore(doc.CreateXmlDeclaration("1.0", encoding.WebName, null), doc.DocumentElement);
+            return doc.OuterXml;
+        }
+
+        public T XmlDeserialize<T>(string s)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(s);
+            return Deserialize<T>(XmlSerialize(doc));
+        }
+
+        /// <summary>
+        /// Returns the node (a document: its root element) as JSON, without that element's name.
+        /// </summary>
+        public string XmlSerialize(XmlNode node)
+        {
+            return JsonConvert.SerializeXmlNode((node as XmlDocument)?.DocumentElement ?? node, Newtonsoft.Json.Formatting.None, true);
+        }
+
+        private static JsonSerializerSettings Settings(NamingStrategy naming)
+        {
+            return new JsonSerializerSettings { ContractResolver = new DefaultContractResolver { NamingStrategy = naming } };
+        }
+    }
 }

@@ -8,6 +8,8 @@ namespace Garbenia.EAC.AspNetJson
         /// </summary>
         Xml = 1,
         Json,
-        RequestQuery
+        RequestQuery,
+        CamelCase,
+        SnakeCase
     }
 }

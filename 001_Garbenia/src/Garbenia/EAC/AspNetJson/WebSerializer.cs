@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Collections.Generic;
 using Garbenia.EAC.AspNetJson;
+using Newtonsoft.Json.Serialization;
 
 namespace Garbenia.EAC.AspNetJson
 {
@@ -74,6 +75,10 @@ namespace Garbenia.EAC.AspNetJson
                     return _serializer.XmlSerialize(o, encoding);
                 case SerializeFormat.RequestQuery:
                     return RequestQuerySerialize(o);
+                case SerializeFormat.CamelCase:
+                    return _serializer.Serialize(o, new CamelCaseNamingStrategy());
+                case SerializeFormat.SnakeCase:
+                    return _serializer.Serialize(o, new SnakeCaseNamingStrategy());
                 default: 
                     throw new Exception(string.Format("Serializer doesn't support {0}",format.ToString())); 
             }
@@ -105,6 +110,10 @@ namespace Garbenia.EAC.AspNetJson
 					return _serializer.XmlDeserialize<WebSerializerXmlContainer<T>>(s).Xml; 
                 case SerializeFormat.RequestQuery:
                     return this.RequestQueryDeserialize<T>(s);
+                case SerializeFormat.CamelCase:
+                    return _serializer.Deserialize<T>(s, new CamelCaseNamingStrategy());
+                case SerializeFormat.SnakeCase:
+                    return _serializer.Deserialize<T>(s, new SnakeCaseNamingStrategy());
 				default: 
 					throw new Exception(string.Format("Deserializer doesn't support {0}",format.ToString())); 
 			}           
