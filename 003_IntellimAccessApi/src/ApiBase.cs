@@ -378,9 +378,7 @@ namespace IntellimAccess.Api
                 shortResult.Contains("password"))
                 return true;
 
-            // This test can never pass: shortResult has been lowercased, and the search string
-            // still has an uppercase 'W'.
-            if (shortResult.Contains("sso") && shortResult.Contains("model.loginWithDifferentAccountUrl")) 
+            if (shortResult.Contains("sso") && shortResult.Contains("model.loginwithdifferentaccounturl"))
                 return true;
 
             return false;
@@ -404,8 +402,9 @@ namespace IntellimAccess.Api
         /// </summary>
         protected void AddArgument(ref string argument, string name, string value, bool addBlank = false)
         {
-            if (string.IsNullOrWhiteSpace(value) && addBlank)
+            if (string.IsNullOrWhiteSpace(value))
             {
+                if (!addBlank) return;
                 argument += argument.Length > 0 ? "&" : "";
                 argument += name + "=";
                 return;

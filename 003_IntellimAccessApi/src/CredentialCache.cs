@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using HttpServer.Security;
 using IntellimAccess.Api.Contracts;
 using Garbenia.EAC.Utilities.Configuration;
 using log4net;

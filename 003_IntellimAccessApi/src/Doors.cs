@@ -360,14 +360,14 @@ namespace IntellimAccess.Api
                     // set by the time execution reaches the post below.
                     switch ((LockStatus)door.LockStatus)
                     {
-                        case LockStatus.Unlock:
+                        case LockStatus.Unlocked:
                             address = UriBase + UNLOCK_DOORS;
                             AddDoorIdArgument(ref arguments, door);
                             AddArgument(ref arguments, "duration", door.Duration);
                             AddArgument(ref arguments, "lockdownBypass", door.LockdownBypass);
                             Log.Debug("UnlockDoors: '" + address + "', '" + arguments + "'");
                             break;
-                        case LockStatus.Lock:
+                        case LockStatus.Locked:
                         // Lock and Lockdown share one endpoint. Only Lockdown adds lockdown=true.
                         case LockStatus.Lockdown:
                             address = UriBase + LOCK_DOORS;
@@ -380,7 +380,7 @@ namespace IntellimAccess.Api
                             }
                             Log.Debug("LockDoors: '" + address + "', '" + arguments + "'");
                             break;
-                        case LockStatus.Restore:
+                        case LockStatus.Reverted:
                         // Restore and UnLockdown share the revert endpoint. It receives only the
                         // door ids, with no duration or bypass flag.
                         case LockStatus.UnLockdown:
@@ -389,7 +389,7 @@ namespace IntellimAccess.Api
                             Log.Debug("RevertDoors: '" + address + "', '" + arguments + "'");
                             break;
                         // Toggle reads the current state and then calls this method again with
-                        // LockStatus set to Unlock or Restore. The recursion therefore always
+                        // LockStatus set to Unlocked or Reverted. The recursion therefore always
                         // lands in a non-Toggle branch and goes only one level deep.
                         case LockStatus.Toggle:
                             if (door.Id != null)
@@ -419,14 +419,14 @@ namespace IntellimAccess.Api
                                     if (doorStatus.IsLocked)
                                     {
                                         Log.DebugFormat("Door {0}, IP {1}, Name {2} says it's locked, so we're unlocking it", doorId, doorStatus.Address, doorStatus.Name);
-                                        door.LockStatus = LockStatus.Unlock;
+                                        door.LockStatus = LockStatus.Unlocked;
                                     }
                                     else
                                     {
                                         Log.DebugFormat("Door {0}, IP {1}, Name {2} says it's unlocked, so we're locking it", doorId, doorStatus.Address, doorStatus.Name);
-                                        // An unlocked door goes to Restore, which posts to
+                                        // An unlocked door goes to Reverted, which posts to
                                         // REVERT_DOORS, not to LOCK_DOORS.
-                                        door.LockStatus = LockStatus.Restore;
+                                        door.LockStatus = LockStatus.Reverted;
                                     }
                                     response = ModifyLockStatus(door, creds);
                                     break;
@@ -805,7 +805,7 @@ namespace IntellimAccess.Api
                 string address = string.Empty;
                 var arguments = string.Empty;
 
-                // A single Id goes to the one-door endpoint. Without an Id, CheckStatus posts with
+                // A single Id goes to the one-door endpoint. Without an Id, UpdateDirty posts with
                 // no arguments to the dirty-doors endpoint, and any other status sends the DoorIds
                 // list.
                 if (door.Id != null)
@@ -815,7 +815,7 @@ namespace IntellimAccess.Api
                 }
                 else
                 {
-                    if (door.UpdateStatus != UpdateStatus.CheckStatus)
+                    if (door.UpdateStatus != UpdateStatus.UpdateDirty)
                     {
                         address = UriBase + "/API/DoorConfigAPI/DownloadChangeForDoors";
                         AddArgument(ref arguments, "doorIds", door.DoorIds);

@@ -106,7 +106,7 @@ namespace IntellimAccess.Api
             {
                 // Name is known to be non-empty here, so the lookup goes by name. A failed lookup
                 // gives null, which ends the call with an exception before anything is posted.
-                if( group.Id <= 0 )
+                if( (group.Id ?? 0) <= 0 )
                 {
                     var group2 = GetGroupDetails(creds, group);
 

@@ -4,7 +4,6 @@ using System.Web;
 using WebSerializer;
 
 using Contracts = IntellimAccess.Api.Contracts;
-using LogHelper = Garbenia.EAC.Utilities.LogHelper;
 using SsoHelper;
 
 namespace IntellimAccess.Api

@@ -43,7 +43,7 @@ namespace IntellimAccess.Api
 
                 LogTiming(startTime);
 
-                var submitReturn = Serializer.Deserialize<ActionSubmitReturn>(returnValue, SerializeFormat.xml);
+                var submitReturn = Serializer.Deserialize<ActionSubmitReturn>(returnValue, SerializeFormat.Xml);
                 // The upload setting is read from the server before the filename is checked, so
                 // that round trip happens even when no image is given. A failed upload does not
                 // change the returned response.
@@ -109,7 +109,7 @@ namespace IntellimAccess.Api
             var returnValue = GetPeopleString(creds, personQuery);
 
             // The list arrives wrapped twice, and only the inner Items collection is returned.
-            var result = Serializer.Deserialize<ExtJsContainer<ExtJsCollection<PersonSummaryItem>>>(returnValue, SerializeFormat.xml).Data.Items;
+            var result = Serializer.Deserialize<ExtJsContainer<ExtJsCollection<PersonSummaryItem>>>(returnValue, SerializeFormat.Xml).Data.Items;
 
             return result;
         }
@@ -246,7 +246,7 @@ namespace IntellimAccess.Api
             {
                 var returnValue = GetPersonDetailsString(creds, personQuery);
 
-                var result = Serializer.Deserialize<PersonDetailItem>(returnValue, SerializeFormat.xml);
+                var result = Serializer.Deserialize<PersonDetailItem>(returnValue, SerializeFormat.Xml);
 
                 return result;
             }
@@ -294,7 +294,7 @@ namespace IntellimAccess.Api
         {
             var returnValue = GetPeopleGroupMembershipString(creds, person.Id);
 
-            var result = Serializer.Deserialize<ExtJsContainer<ExtJsCollection<PersonGroupMembership>>>(returnValue, SerializeFormat.xml).Data.Items;
+            var result = Serializer.Deserialize<ExtJsContainer<ExtJsCollection<PersonGroupMembership>>>(returnValue, SerializeFormat.Xml).Data.Items;
 
             return result;
         }
@@ -502,7 +502,7 @@ namespace IntellimAccess.Api
 
             Log.Debug($"DisableAPIImageUpload: '{uri}', result: {returnValue}");
 
-            var deserialized = Serializer.Deserialize<SuccessDataErrorsModel>(returnValue, SerializeFormat.xml);
+            var deserialized = Serializer.Deserialize<SuccessDataErrorsModel>(returnValue, SerializeFormat.Xml);
             return bool.Parse(deserialized.data);
         }
         /// <summary>

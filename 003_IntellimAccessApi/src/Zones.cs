@@ -87,7 +87,7 @@ namespace IntellimAccess.Api
                         Log.Debug("UnlockDoors: '" + uri + "', '" + arguments + "'");
                         break;
 
-                    case LockStatus.Lock:
+                    case LockStatus.Locked:
                     case LockStatus.LockFromAccess:
                         uri = UriBase + Doors.LOCK_DOORS;
                         AddDoorIdArgument(ref arguments, zone.DoorId, doorIds);

@@ -12,7 +12,7 @@ namespace IntellimAccess.Api.Contracts
         }
 
         /// <summary>
-        /// Sets Direction, not the inherited Dir. Id and ExternalId are left at their defaults.
+        /// Id and ExternalId are left at their defaults.
         /// </summary>
         public GroupQueryString(
             int start,
@@ -28,7 +28,7 @@ namespace IntellimAccess.Api.Contracts
             this.Search = search;
         }
 
-        public string Direction { get; set; }
+        public string Direction { get { return Dir; } set { Dir = value; } }
 
         public int Id { get; set; }
 

@@ -17,9 +17,6 @@ namespace IntellimAccess.Api.Contracts
             ExternalId = externalId;
         }
 
-        /// <summary>
-        /// Sets Direction, not the inherited Dir.
-        /// </summary>
         public PeopleQueryString(
             int start,
             int limit,
@@ -32,7 +29,7 @@ namespace IntellimAccess.Api.Contracts
             Direction = dir;
         }
 
-        public string Direction { get; set; }
+        public string Direction { get { return Dir; } set { Dir = value; } }
 
         /// <summary>
         /// A null Id means no id was given.

@@ -5,7 +5,7 @@ namespace IntellimAccess.Api.Contracts
     /// </summary>
     public class UsersQueryString : QueryStringBase
     {
-        public string Direction { get; set; }
+        public string Direction { get { return Dir; } set { Dir = value; } }
         public int? Id { get; set; }
     }
 

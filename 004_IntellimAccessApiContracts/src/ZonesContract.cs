@@ -21,7 +21,16 @@ namespace IntellimAccess.Api.Contracts
         Reverted = 0x3,
         Lockdown = 0x4,
         Normal = 0x5,
-        Toggle = 0x6
+        Toggle = 0x6,
+        UnLockdown = 0x7,
+        BehaviorUnlock = 0x8,
+        BehaviorLock = 0x9,
+        ResetCycle = 0xA,
+        OverrideSchedule = 0xB,
+        UnlockTemporarily = 0xC,
+        LockFromAccess = 0xD,
+        RestoreFromUnlock = 0xE,
+        RestoreLockFromAccess = 0xF
     }
 
     /// <summary>
