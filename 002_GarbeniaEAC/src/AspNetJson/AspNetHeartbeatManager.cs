@@ -5,7 +5,7 @@ using System.Net;
 using System.Threading;
 using System.IO;
 
-namespace Garbenia.EAC.AspNetJson
+namespace Garbenia.EAC.MobileCredential.Controllers
 {
     /// <summary>
     /// Runs one background thread for each heartbeat URL, and each thread sends a GET on that URL's

@@ -1,6 +1,6 @@
 using System.Threading;
 
-namespace Garbenia.EAC.AspNetJson
+namespace Garbenia.EAC.MobileCredential.Controllers
 {
     /// <summary>
     /// Keeps together the thread, the stop event and the URL for one heartbeat, so that Stop can

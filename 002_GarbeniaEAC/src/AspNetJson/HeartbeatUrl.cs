@@ -1,4 +1,4 @@
-namespace Garbenia.EAC.AspNetJson
+namespace Garbenia.EAC.MobileCredential.Controllers
 {
     /// <summary>
     /// An endpoint to ping along with its interval in seconds. The interval is multiplied by 1000

@@ -60,6 +60,7 @@ namespace Garbenia.EAC.MobileCredential
 
         private void ConfigureLogging()
         {
+            log4net.Config.XmlConfigurator.Configure();
         }
     }
 }

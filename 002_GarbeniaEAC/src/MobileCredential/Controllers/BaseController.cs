@@ -30,7 +30,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
                 var found = false;
 
                 var mgr = new Microsoft.Web.Administration.ServerManager();
-                var site = HostingEnvironment.ApplicationHost.GetSiteName();
+                var site = HostingEnvironment.SiteName;
                 var webApp = mgr.Sites[site];
                 if (webApp != null)
                 {
@@ -66,7 +66,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
             }
         }
 
-        protected static string MyWebAppName => HostingEnvironment.ApplicationHost.GetVirtualPath();
+        protected static string MyWebAppName => HostingEnvironment.ApplicationVirtualPath;
 
         public static void GenerateRoutes(System.Collections.Generic.List<BaseController> controllers, ref RouteCollection routes, ref System.Collections.Generic.List<HeartbeatUrl> heartbeatUrls)
         {

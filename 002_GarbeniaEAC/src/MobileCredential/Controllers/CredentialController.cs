@@ -32,7 +32,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
         [HttpAction("GET", "Version")]
         public Garbenia.EAC.AspNetJson.AspNetJson GetVersion()
         {
-            Version version = Assembly.GetExecutingAssembly().GetName().Version;
+            System.Version version = Assembly.GetExecutingAssembly().GetName().Version;
             string versionString = string.Format("{0}.{1}.{2}.{3}",
                 version.Major.ToString(CultureInfo.InvariantCulture),
                 version.Minor.ToString(CultureInfo.InvariantCulture),
@@ -228,9 +228,9 @@ namespace Garbenia.EAC.MobileCredential.Controllers
                 {
                     // The raw upstream JSON is read back into a status contract and reshaped into
                     // a LockStatus.
-                    ExtJsContainer<DoorStatusContract> iaResponse = new WebSerializer().Deserialize<ExtJsContainer<DoorStatusContract>>((string)response, SerializeFormat.CamelCase);
+                    ExtJsContainer<DoorStatusContract> iaResponse = new AspNetJson.WebSerializer().Deserialize<ExtJsContainer<DoorStatusContract>>((string)response, SerializeFormat.CamelCase);
 
-                    LockStatus result = new LockStatus();
+                    Models.LockStatus result = new Models.LockStatus();
 
                     bool lockStatus;
                     // If LockStatus is not "true" or "false", Locked keeps its default value.
@@ -421,7 +421,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
             GetIASpecifications();
             CookieContainer container = new CookieContainer();
             string r = Http.HttpPost(uri, arguments, container);
-            ExtJsContainer<T> data = new WebSerializer().Deserialize<ExtJsContainer<T>>(r, SerializeFormat.CamelCase);
+            ExtJsContainer<T> data = new AspNetJson.WebSerializer().Deserialize<ExtJsContainer<T>>(r, SerializeFormat.CamelCase);
             return data;
         }
 
@@ -527,8 +527,8 @@ namespace Garbenia.EAC.MobileCredential.Controllers
             // A null door id becomes 0.
             doorLocation.DoorId = formDoorId.HasValue ? formDoorId.GetValueOrDefault() : 0;
             // These coordinates are fixed and do not depend on the door.
-            doorLocation.Longitude = 39.768403;
-            doorLocation.Latitude = -86.158608;
+            doorLocation.Latitude = 39.768403;
+            doorLocation.Longitude = -86.158608;
 
             return doorLocation;
         }

@@ -12,7 +12,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
         [HttpAction("POST", "Users/Subscribe")]
         public string PostUsersSubscribe(CredentialInfo credInfo)
         {
-            WebSerializer serializer = new WebSerializer();
+            AspNetJson.WebSerializer serializer = new AspNetJson.WebSerializer();
 
             string strUri = UriBase + "/API/AnonymousAPI/AddOrUpdateCredential";
             string arguments = serializer.Serialize(credInfo, SerializeFormat.SnakeCase);
@@ -28,7 +28,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
         [HttpAction("DELETE", "Users/Subscribe")]
         public string DeleteUsersSubscribe(CredentialInfo credInfo)
         {
-            WebSerializer serializer = new WebSerializer();
+            AspNetJson.WebSerializer serializer = new AspNetJson.WebSerializer();
 
             string strUri = UriBase + "/API/AnonymousAPI/RemoveCredential";
             string arguments = serializer.Serialize(credInfo, SerializeFormat.SnakeCase);

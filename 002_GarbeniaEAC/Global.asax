@@ -1,0 +1,1 @@
+<%@ Application Inherits="Garbenia.EAC.MobileCredential.MvcApplication" Language="C#" %>
