@@ -1,7 +1,8 @@
 // Stand-in for the remote access-control server that the web service (002) and the client library
 // (003) call. The real server commands door controllers and is not rebuilt: this small HTTP program
 // on 127.0.0.1 answers the paths the code calls (shared/API-ENDPOINTS.md) from the state it loads
-// from state.json beside it and keeps in memory, and from what each request carries.
+// from state.json beside it and keeps in memory, and from what each request carries. Routes.cs holds
+// the table of paths.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -17,12 +18,28 @@ using Newtonsoft.Json.Linq;
 
 namespace AccessControlServer
 {
-    public class Server
+    public partial class Server
     {
+        public const string SessionCookie = "ASP.NET_SessionId";
+
+        /// <summary>
+        /// What a signed-in path answers without a session: the sign-in page the client recognises.
+        /// </summary>
+        public const string SignInPage = "<html><head><title>Sign in</title></head><body><form method=\"post\" action=\"login/login.ashx\">"
+            + "<input name=\"username\" /><input name=\"password\" type=\"password\" /></form></body></html>";
+
+        /// <summary>
+        /// What a path answers to a bearer token this server did not issue: its single sign-on page.
+        /// </summary>
+        public const string SsoSignInPage = "<!DOCTYPE html><html lang=\"en\"><head><title>SSO</title></head><body><div ng-if=\"model.loginWithDifferentAccountUrl\">"
+            + "<a href=\"{{model.loginWithDifferentAccountUrl}}\">Use a different account</a></div></body></html>";
+
+        private static readonly string[] Anonymous = { "CustomCredential/", "API/AnonymousAPI/", "login/", "connect/" };
+
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, Func<Request, Reply>> _routes = new Dictionary<string, Func<Request, Reply>>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, string> _devices = new Dictionary<string, string>();
-        private readonly Dictionary<string, JObject> _subscriptions = new Dictionary<string, JObject>();
+        private readonly Dictionary<string, JObject> _sessions = new Dictionary<string, JObject>();
+        private readonly Dictionary<string, JObject> _tokens = new Dictionary<string, JObject>();
         private readonly string _folder;
         private readonly object _lock = new object();
 
@@ -31,34 +48,12 @@ namespace AccessControlServer
             _folder = Path.GetDirectoryName(Path.GetFullPath(dataFile));
             State = JObject.Parse(File.ReadAllText(dataFile));
             WebRoot = webRoot;
-
-            _routes["CustomCredential/GetSystemInformation.ashx"] = r => ExtJs(true, State["system"]);
-            _routes["CustomCredential/RegisterCustomCredential.ashx"] = Register;
-            _routes["CustomCredential/GetDoors.ashx"] = r => ForDevice(r, () => ExtJs(true, new JArray(Doors.Select(DoorModel))));
-            _routes["CustomCredential/RequestAccess.ashx"] = r => ForDevice(r, () => RequestAccess(r));
-            _routes["CustomCredential/GetCustomerLogo.ashx"] = r => _devices.ContainsKey(r["DeviceId"] ?? "") && _devices[r["DeviceId"]] == r["Credential"]
-                ? new Reply(File.ReadAllBytes(Path.Combine(_folder, (string)State["logo"])), "image/jpeg")
-                : new Reply(403, "Unknown device or credential");
-            _routes["CustomCredential/GetDoorStatus.ashx"] = r => ForDevice(r, () => ForDoor(r["DoorId"], door => ExtJs(true, DoorStatus(door))));
-            _routes["CustomCredential/GetVirtualButtons.ashx"] = r => ForDevice(r, () => ExtJs(true, State["virtualButtons"]));
-            _routes["CustomCredential/SendVirtualButtonEvent.ashx"] = r => ForDevice(r, () => PressButton(r));
-            _routes["API/AnonymousAPI/AddOrUpdateCredential"] = Subscribe;
-            _routes["API/AnonymousAPI/RemoveCredential"] = Unsubscribe;
+            AddRoutes();
         }
 
         public JObject State { get; private set; }
         public string WebRoot { get; private set; }
         public int Port { get; private set; }
-
-        /// <summary>
-        /// What the virtual buttons pressed so far, in order.
-        /// </summary>
-        public List<string> ButtonEvents { get; } = new List<string>();
-
-        private IEnumerable<JObject> Doors
-        {
-            get { return State["doors"].Cast<JObject>(); }
-        }
 
         public static void Main(string[] args)
         {
@@ -94,6 +89,15 @@ namespace AccessControlServer
             _listener.Close();
         }
 
+        /// <summary>
+        /// Forgets every signed-in session, as the real server does when it restarts.
+        /// </summary>
+        public void EndSessions()
+        {
+            lock (_lock)
+                _sessions.Clear();
+        }
+
         private void Listen()
         {
             while (_listener.IsListening)
@@ -122,7 +126,11 @@ namespace AccessControlServer
                     reply = new Reply(404, "404 - Not Found: " + context.Request.Url.AbsolutePath);
                 else
                     lock (_lock)
-                        reply = handler(request);
+                    {
+                        request.Operator = SignedIn(request);
+                        reply = request.Operator != null || Anonymous.Any(a => request.Path.StartsWith(a, StringComparison.OrdinalIgnoreCase)) ? handler(request)
+                            : new Reply(Encoding.UTF8.GetBytes((request.Headers["Authorization"] ?? "").StartsWith("Bearer ") ? SsoSignInPage : SignInPage), "text/html");
+                    }
             }
             catch (Exception ex)
             {
@@ -145,107 +153,154 @@ namespace AccessControlServer
             }
         }
 
+        /// <summary>
+        /// The operator a session cookie or a bearer token this server issued stands for.
+        /// </summary>
+        private JObject SignedIn(Request r)
+        {
+            JObject person;
+            Cookie cookie = r.Cookies[SessionCookie];
+            if (cookie != null && _sessions.TryGetValue(cookie.Value, out person))
+                return person;
+            string authorization = r.Headers["Authorization"] ?? "";
+            if (authorization.StartsWith("Bearer ") && _tokens.TryGetValue(authorization.Substring(7), out person))
+                return person;
+            return null;
+        }
+
+        private JObject Operator(string username, string password)
+        {
+            return Rows("operators", o => (string)o["username"] == username && (string)o["password"] == password).FirstOrDefault();
+        }
+
+        private Reply SignIn(Request r)
+        {
+            JObject person = Operator(r["username"], r["password"]);
+            if (person == null)
+                return new Reply(Encoding.UTF8.GetBytes(SignInPage), "text/html");
+            string session = Guid.NewGuid().ToString("N");
+            _sessions[session] = person;
+            Reply reply = new Reply(200, "Signed in as " + person["username"]);
+            reply.Cookies.Add(new Cookie(SessionCookie, session, "/"));
+            return reply;
+        }
+
+        /// <summary>
+        /// OAuth password grant for this server's operators, from a client it knows (its id and
+        /// secret in a Basic header or in the form).
+        /// </summary>
+        private Reply Token(Request r)
+        {
+            string id = r["client_id"], secret = r["client_secret"];
+            string basic = r.Headers["Authorization"] ?? "";
+            if (basic.StartsWith("Basic "))
+            {
+                string[] pair = Encoding.UTF8.GetString(Convert.FromBase64String(basic.Substring(6))).Split(':');
+                id = HttpUtility.UrlDecode(pair[0]);
+                secret = HttpUtility.UrlDecode(pair[1]);
+            }
+            if (!Rows("oauthClients").Any(c => (string)c["clientId"] == id && (string)c["clientSecret"] == secret))
+                return new Reply(Encoding.UTF8.GetBytes("{\"error\":\"invalid_client\"}"), "application/json", 400);
+            JObject person = r["grant_type"] == "password" ? Operator(r["username"], r["password"]) : null;
+            if (person == null)
+                return new Reply(Encoding.UTF8.GetBytes("{\"error\":\"invalid_grant\"}"), "application/json", 400);
+            string token = Guid.NewGuid().ToString("N");
+            _tokens[token] = person;
+            return Reply.Json(new JObject { ["access_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 3600, ["scope"] = r["scope"] });
+        }
+
+        private JArray Rows(string name)
+        {
+            JArray rows = State[name] as JArray;
+            if (rows == null)
+                State[name] = rows = new JArray();
+            return rows;
+        }
+
+        private IEnumerable<JObject> Rows(string name, Func<JObject, bool> where)
+        {
+            return Rows(name).Cast<JObject>().Where(where).ToList();
+        }
+
+        private JObject Row(string name, string id, string key = "id")
+        {
+            return id == null ? null : Rows(name).Cast<JObject>().FirstOrDefault(o => string.Equals((string)o[key], id, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private JObject Add(string name, JObject row)
+        {
+            row["id"] = Rows(name).Select(o => (int)o["id"]).DefaultIfEmpty(0).Max() + 1;
+            Rows(name).Add(row);
+            return row;
+        }
+
+        private Reply Image(string file)
+        {
+            return new Reply(File.ReadAllBytes(Path.Combine(_folder, file)), "image/jpeg");
+        }
+
         private static Reply ExtJs(bool success, object data, string errors = null)
         {
             return Reply.Json(new JObject { ["success"] = success, ["data"] = data == null ? null : JToken.FromObject(data), ["errorList"] = errors });
         }
 
-        private Reply ForDevice(Request r, Func<Reply> answer)
+        /// <summary>
+        /// XML as the client's WebSerializer reads it: the payload under an element named Xml.
+        /// </summary>
+        private static Reply Xml(object data)
         {
-            string credential;
-            if (!_devices.TryGetValue(r["DeviceId"] ?? "", out credential) || credential != r["Credential"])
-                return ExtJs(false, null, "Unknown device or credential");
-            return answer();
+            return new Reply(Encoding.UTF8.GetBytes(new Garbenia.EAC.AspNetJson.WebSerializer().Serialize(data, Garbenia.EAC.AspNetJson.SerializeFormat.Xml)), "text/xml");
         }
 
-        private Reply ForDoor(string id, Func<JObject, Reply> answer)
+        private static JObject Collection(IEnumerable<JToken> items, int count)
         {
-            JObject door = Doors.FirstOrDefault(d => (string)d["id"] == id);
-            return door == null ? ExtJs(false, null, "Unknown door " + id) : answer(door);
-        }
-
-        private Reply Register(Request r)
-        {
-            if (string.IsNullOrEmpty(r["DeviceId"]) || string.IsNullOrEmpty(r["TempCredential"]))
-                return ExtJs(false, null, "DeviceId and TempCredential are required");
-            if (!"mobile".Equals(r["CredentialType"], StringComparison.OrdinalIgnoreCase))
-                return ExtJs(false, null, "Unsupported credential type " + r["CredentialType"]);
-            _devices[r["DeviceId"]] = r["TempCredential"];
-            return ExtJs(true, new JObject { ["deviceId"] = r["DeviceId"], ["registered"] = true });
-        }
-
-        private static JObject DoorModel(JObject door)
-        {
-            return new JObject(door.Properties().Where(p => p.Name != "locked" && p.Name != "doorStatus"));
-        }
-
-        private static JObject DoorStatus(JObject door)
-        {
-            return new JObject
-            {
-                ["id"] = door["id"],
-                ["door"] = door["name"],
-                ["controllerStatus"] = "Online",
-                ["lockStatus"] = (bool)door["locked"] ? "true" : "false",
-                ["doorStatus"] = door["doorStatus"]
-            };
-        }
-
-        private Reply RequestAccess(Request r)
-        {
-            return ForDoor(r["doorId"], door =>
-            {
-                bool unlock = "true".Equals(r["unlockOnGrant"], StringComparison.OrdinalIgnoreCase);
-                if (unlock)
-                    door["locked"] = false;
-                return ExtJs(true, new JObject { ["doorId"] = door["id"], ["granted"] = true, ["unlocked"] = unlock });
-            });
-        }
-
-        private Reply PressButton(Request r)
-        {
-            JToken button = State["virtualButtons"].FirstOrDefault(b => (string)b["id"] == r["vbid"]);
-            if (button == null)
-                return ExtJs(false, null, "Unknown virtual button " + r["vbid"]);
-            ButtonEvents.Add((string)button["name"]);
-            return ExtJs(true, new JObject { ["buttonId"] = button["id"], ["name"] = button["name"] });
-        }
-
-        private JObject Operator(string username, string password)
-        {
-            return State["operators"].Cast<JObject>().FirstOrDefault(o => (string)o["username"] == username && (string)o["password"] == password);
+            return new JObject { ["items"] = new JArray(items), ["count"] = count };
         }
 
         /// <summary>
-        /// The body names a person by username and password, and the device that gets their
-        /// notifications.
+        /// Rows whose text holds "search", ordered by "dir" on the sort field, then "start" and
+        /// "limit" as an ExtJs collection with the full count.
         /// </summary>
-        private Reply Subscribe(Request r)
+        private static JObject Page(IEnumerable<JToken> rows, Request r, string sort = "name")
         {
-            JObject person = Operator(r["Username"], r["Password"]);
-            if (person == null)
-                return ExtJs(false, null, "Invalid username or password");
-            if (string.IsNullOrEmpty(r["DeviceId"]))
-                return ExtJs(false, null, "DeviceId is required");
-            _subscriptions[r["DeviceId"]] = new JObject { ["deviceId"] = r["DeviceId"], ["deviceToken"] = r["DeviceToken"], ["personId"] = person["id"], ["applicationId"] = r["ApplicationId"] };
-            return ExtJs(true, _subscriptions[r["DeviceId"]]);
-        }
-
-        private Reply Unsubscribe(Request r)
-        {
-            if (Operator(r["Username"], r["Password"]) == null)
-                return ExtJs(false, null, "Invalid username or password");
-            if (!_subscriptions.Remove(r["DeviceId"] ?? ""))
-                return ExtJs(false, null, "No credential for device " + r["DeviceId"]);
-            return ExtJs(true, new JObject { ["deviceId"] = r["DeviceId"], ["removed"] = true });
+            List<JToken> list = rows.Where(row => string.IsNullOrEmpty(r["search"]) || ((JContainer)row).Descendants().OfType<JValue>()
+                .Any(v => v.Type == JTokenType.String && ((string)v).IndexOf(r["search"], StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
+            list = "DESC".Equals(r["dir"], StringComparison.OrdinalIgnoreCase) ? list.OrderByDescending(row => row[sort] as JValue).ToList() : list.OrderBy(row => row[sort] as JValue).ToList();
+            int start = int.TryParse(r["start"], out start) ? start : 0, limit = int.TryParse(r["limit"], out limit) && limit > 0 ? limit : list.Count;
+            return Collection(list.Skip(start).Take(limit), list.Count);
         }
 
         /// <summary>
-        /// The devices subscribed for notifications.
+        /// Ids given as repeated arguments or a comma list ("doorids=1&amp;doorids=2" or "1,2").
         /// </summary>
-        public ICollection<string> Subscriptions
+        private static List<string> Ids(Request r, string name)
         {
-            get { return _subscriptions.Keys; }
+            return (r[name] ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+        }
+
+        /// <summary>
+        /// The named arguments of a form, under camelCase names, leaving out those not sent.
+        /// </summary>
+        private static JObject Fields(Request r, params string[] names)
+        {
+            return new JObject(names.Where(n => r[n] != null).Select(n => new JProperty(Camel(n), r[n])));
+        }
+
+        /// <summary>
+        /// A JSON body with its names in camelCase at every depth, as this server keeps its state.
+        /// </summary>
+        private static JToken Camel(JToken token)
+        {
+            JObject o = token as JObject;
+            if (o != null)
+                return new JObject(o.Properties().Select(p => new JProperty(Camel(p.Name), Camel(p.Value))));
+            JArray a = token as JArray;
+            return a != null ? new JArray(a.Select(Camel)) : token.DeepClone();
+        }
+
+        private static string Camel(string name)
+        {
+            return char.ToLowerInvariant(name[0]) + name.Substring(1);
         }
     }
 
@@ -264,7 +319,6 @@ namespace AccessControlServer
             string path = request.Url.AbsolutePath.TrimStart('/');
             if (path.StartsWith(webRoot + "/", StringComparison.OrdinalIgnoreCase))
                 Path = path.Substring(webRoot.Length + 1).TrimEnd('/');
-            Method = request.HttpMethod;
             Headers = request.Headers;
             Cookies = request.Cookies;
             _arguments = HttpUtility.ParseQueryString(request.Url.Query);
@@ -272,15 +326,19 @@ namespace AccessControlServer
                 Body = reader.ReadToEnd();
             if (Body.TrimStart().StartsWith("{"))
                 _json = JObject.Parse(Body);
-            else
+            else if (!Body.TrimStart().StartsWith("["))
                 _arguments.Add(HttpUtility.ParseQueryString(Body));
         }
 
         public string Path { get; private set; }
-        public string Method { get; private set; }
         public string Body { get; private set; }
         public NameValueCollection Headers { get; private set; }
         public CookieCollection Cookies { get; private set; }
+
+        /// <summary>
+        /// The signed-in operator, or null.
+        /// </summary>
+        public JObject Operator { get; set; }
 
         public JObject Json
         {
