@@ -2,7 +2,8 @@
 // lack). It keeps sites, bindings, applications and configuration sections in an
 // applicationHost.config-style XML file named by the IIS_APPLICATIONHOST_CONFIG environment
 // variable, so what one ServerManager commits the next one reads. Only the members the web service
-// (002) and the installer actions (005) call are here.
+// (002) and the installer actions (005) call are here, and Applications.Add, with which the
+// installer's example does Windows Installer's own part: the web application.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -119,9 +120,9 @@ namespace Microsoft.Web.Administration
             get { return new BindingCollection(ServerManager.Child(Element, "bindings")); }
         }
 
-        public IEnumerable<Application> Applications
+        public ApplicationCollection Applications
         {
-            get { return Element.Elements("application").Select(application => new Application(application)).ToList(); }
+            get { return new ApplicationCollection(Element); }
         }
 
         public ApplicationDefaults ApplicationDefaults
@@ -143,6 +144,37 @@ namespace Microsoft.Web.Administration
         {
             get { return (string)_element.Attribute("applicationPool"); }
             set { _element.SetAttributeValue("applicationPool", value); }
+        }
+    }
+
+    public class ApplicationCollection : IEnumerable<Application>
+    {
+        private readonly XElement _site;
+
+        internal ApplicationCollection(XElement site)
+        {
+            _site = site;
+        }
+
+        /// <summary>
+        /// An application at that path of the site, with its root virtual directory.
+        /// </summary>
+        public Application Add(string path, string physicalPath)
+        {
+            XElement element = new XElement("application", new XAttribute("path", path),
+                new XElement("virtualDirectory", new XAttribute("path", "/"), new XAttribute("physicalPath", physicalPath)));
+            _site.Add(element);
+            return new Application(element);
+        }
+
+        public IEnumerator<Application> GetEnumerator()
+        {
+            return _site.Elements("application").Select(application => new Application(application)).ToList().GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
     }
 
