@@ -17,8 +17,7 @@ namespace Backend.Tests
     {
         public static WebAppHost Create(int standInPort)
         {
-            string app = typeof(WebAppHost).Assembly.GetCustomAttributes(typeof(AssemblyMetadataAttribute), false)
-                .Cast<AssemblyMetadataAttribute>().Single(a => a.Key == "WebAppRoot").Value;
+            string app = Folder("WebAppRoot");
             string root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "webapp");
             if (Directory.Exists(root))
                 Directory.Delete(root, true);
@@ -31,6 +30,14 @@ namespace Backend.Tests
             File.WriteAllText(Path.Combine(root, "Web.config"), File.ReadAllText(Path.Combine(app, "Web.config"))
                 .Replace("\"IntelliMAccess_Port\" value=\"8090\"", "\"IntelliMAccess_Port\" value=\"" + standInPort + "\""));
             return (WebAppHost)ApplicationHost.CreateApplicationHost(typeof(WebAppHost), "/MobileCredential", root);
+        }
+
+        /// <summary>
+        /// A folder of the project that the test project's build names (see its csproj).
+        /// </summary>
+        public static string Folder(string key)
+        {
+            return Path.GetFullPath(typeof(WebAppHost).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value);
         }
 
         public override object InitializeLifetimeService()

@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.Deployment.WindowsInstaller;
+using Microsoft.Web.Administration;
+using Xunit;
+using Actions = MobileCredentialMsi.MobileCredentialMsi;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// The installer actions change the process's environment and working folder, as Windows
+    /// Installer's machine would have them, so they run alone.
+    /// </summary>
+    [CollectionDefinition("Installer", DisableParallelization = true)]
+    public class InstallerCollection
+    {
+    }
+
+    [Collection("Installer")]
+    public class InstallerTests : IDisposable
+    {
+        private readonly string _iisConfig = Path.GetTempFileName();
+        private readonly string _commands = Path.GetTempFileName();
+        private readonly string _workingFolder = Environment.CurrentDirectory;
+        private readonly Session _session = new Session(new StringWriter());
+
+        public InstallerTests()
+        {
+            string programs = WebAppHost.Folder("WindowsPrograms");
+            File.Delete(_iisConfig);
+            Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(programs, "Windows"));
+            Environment.SetEnvironmentVariable(ServerManager.ConfigFileVariable, _iisConfig);
+            Environment.SetEnvironmentVariable("WINDOWS_PROGRAMS_RECORD", _commands);
+            Environment.CurrentDirectory = programs;
+            _session["CA_WEBSITENAME"] = "Default Web Site";
+            _session["CA_WEBSITEDIR"] = "/srv/www/MobileCredential";
+            _session["CA_WEBSITEPORT"] = "8080";
+            _session["CA_WEBSITEPORTSSL"] = "8443";
+            _session["CA_APPPOOLNAME"] = "MobileCredentialPool";
+            _session["CA_WEBAPPNAME"] = "MobileCredential";
+            _session["CA_ENABLESSL"] = "true";
+            _session["CA_INSTALLDIR"] = programs;
+        }
+
+        public void Dispose()
+        {
+            Environment.CurrentDirectory = _workingFolder;
+            Environment.SetEnvironmentVariable(ServerManager.ConfigFileVariable, null);
+            File.Delete(_iisConfig);
+            File.Delete(_commands);
+        }
+
+        private Site Site
+        {
+            get { return new ServerManager().Sites["Default Web Site"]; }
+        }
+
+        private string AccessFlags(string location)
+        {
+            return (string)new ServerManager().GetApplicationHostConfiguration().GetSection("system.webServer/security/access", location)["sslFlags"];
+        }
+
+        [Fact]
+        public void WebsiteIsCreatedOnceAndDeleted()
+        {
+            _session["CA_WEBSITEPORT"] = "eighty";
+            Assert.Equal(ActionResult.Failure, Actions.CreateWebsite(_session));
+            Assert.Null(Site);
+
+            _session["CA_WEBSITEPORT"] = "8080";
+            Assert.Equal(ActionResult.Success, Actions.CreateWebsite(_session));
+            Assert.Equal(8080, Site.Bindings.Single(b => b.Protocol == "http").EndPoint.Port);
+            Assert.Equal("MobileCredentialPool", Site.ApplicationDefaults.ApplicationPoolName);
+
+            _session["CA_WEBSITEPORT"] = "9090";
+            Assert.Equal(ActionResult.Success, Actions.CreateWebsite(_session));
+            Assert.Equal(8080, Site.Bindings.Single().EndPoint.Port);
+
+            Assert.Equal(ActionResult.Success, Actions.DeleteWebsite(_session));
+            Assert.Null(Site);
+            Assert.Equal(ActionResult.Success, Actions.DeleteWebsite(_session));
+        }
+
+        [Fact]
+        public void ApplicationPoolIsSetAndConfigured()
+        {
+            Assert.Equal(ActionResult.Failure, Actions.SetApplicationPool(_session));
+
+            Actions.CreateWebsite(_session);
+            var manager = new ServerManager();
+            manager.Sites["Default Web Site"].Applications.Add("/MobileCredential", "/srv/www/MobileCredential");
+            manager.CommitChanges();
+            Assert.Equal(ActionResult.Success, Actions.SetApplicationPool(_session));
+            Assert.Equal("MobileCredentialPool", Site.Applications.Single(a => a.Path == "/MobileCredential").ApplicationPoolName);
+
+            Assert.Equal(ActionResult.Success, Actions.ConfigureApplicationPool(_session));
+            var commands = File.ReadAllLines(_commands);
+            Assert.Equal(new[] { "aspnet_regiis.exe \"-ir\"", "aspnet_regiis.exe \"-ir\"" }, commands.Take(2));
+            Assert.Equal(5, commands.Count(c => c.StartsWith("appcmd \"set\" \"apppool\" \"/apppool.name:\" \"MobileCredentialPool\"")));
+            Assert.Contains("appcmd \"set\" \"apppool\" \"/apppool.name:\" \"MobileCredentialPool\" \"/processModel.identityType:LocalSystem\"", commands);
+        }
+
+        [Fact]
+        public void SslIsEnabledAndRequired()
+        {
+            Assert.Equal(ActionResult.Failure, Actions.EnableSSL(_session));
+
+            Actions.CreateWebsite(_session);
+            Assert.Equal(ActionResult.Success, Actions.EnableSSL(_session));
+            Assert.Equal("selfssl7.exe \"/Q\" \"/T\" \"/I\" \"/S\" \"Default Web Site\" \"/V\" \"3650\" \"/P\" \"8443\"", File.ReadAllLines(_commands).Single());
+            Assert.Equal("Ssl", AccessFlags("Default Web Site/MobileCredential"));
+
+            _session["CA_ENABLESSL"] = "false";
+            Assert.Equal(ActionResult.Success, Actions.RequireSSL(_session));
+            Assert.Equal("SslNegotiateCert", AccessFlags("Default Web Site/MobileCredential"));
+            _session["CA_ENABLESSL"] = "yes";
+            Assert.Equal(ActionResult.Failure, Actions.RequireSSL(_session));
+            Assert.Equal("SslNegotiateCert", AccessFlags("Default Web Site/MobileCredential"));
+        }
+
+        [Fact]
+        public void InstallIisTakesTheCodesOwnErrorPathOnMono()
+        {
+            Assert.Equal(ActionResult.Success, Actions.InstallIIS(_session));
+            Assert.Contains("Exception running IIS install", File.ReadAllText(Path.Combine(Path.GetTempPath(), "GarbeniaMobileCredential.log")));
+            Assert.Empty(File.ReadAllText(_commands));
+        }
+    }
+}
