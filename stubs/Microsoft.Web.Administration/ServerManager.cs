@@ -57,13 +57,59 @@ namespace Microsoft.Web.Administration
         }
     }
 
-    public class SiteCollection : IEnumerable<Site>
+    /// <summary>
+    /// One element of the configuration file.
+    /// </summary>
+    public abstract class ConfigurationElement
     {
-        private readonly XElement _sites;
+        internal XElement Element { get; set; }
 
-        internal SiteCollection(XElement sites)
+        protected string Attribute(string name)
         {
-            _sites = sites;
+            return (string)Element.Attribute(name);
+        }
+    }
+
+    /// <summary>
+    /// The child elements of one name below a parent element.
+    /// </summary>
+    public abstract class ConfigurationElementCollectionBase<T> : IEnumerable<T> where T : ConfigurationElement, new()
+    {
+        private readonly XElement _parent;
+        private readonly string _name;
+
+        internal ConfigurationElementCollectionBase(XElement parent, string name)
+        {
+            _parent = parent;
+            _name = name;
+        }
+
+        protected T Add(XElement element)
+        {
+            _parent.Add(element);
+            return new T { Element = element };
+        }
+
+        public void Remove(T item)
+        {
+            item.Element.Remove();
+        }
+
+        public IEnumerator<T> GetEnumerator()
+        {
+            return _parent.Elements(_name).Select(element => new T { Element = element }).ToList().GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    public class SiteCollection : ConfigurationElementCollectionBase<Site>
+    {
+        internal SiteCollection(XElement sites) : base(sites, "site")
+        {
         }
 
         public Site this[string name]
@@ -76,43 +122,24 @@ namespace Microsoft.Web.Administration
         /// </summary>
         public Site Add(string name, string physicalPath, int port)
         {
-            int id = _sites.Elements("site").Select(site => (int)site.Attribute("id")).DefaultIfEmpty(0).Max() + 1;
-            XElement element = new XElement("site", new XAttribute("name", name), new XAttribute("id", id),
-                new XElement("application", new XAttribute("path", "/"),
-                    new XElement("virtualDirectory", new XAttribute("path", "/"), new XAttribute("physicalPath", physicalPath))),
-                new XElement("bindings", new XElement("binding", new XAttribute("protocol", "http"), new XAttribute("bindingInformation", "*:" + port + ":"))));
-            _sites.Add(element);
-            return new Site(element);
-        }
-
-        public void Remove(Site site)
-        {
-            site.Element.Remove();
-        }
-
-        public IEnumerator<Site> GetEnumerator()
-        {
-            return _sites.Elements("site").Select(site => new Site(site)).GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
+            int id = this.Select(site => int.Parse(site.Id)).DefaultIfEmpty(0).Max() + 1;
+            Site created = Add(new XElement("site", new XAttribute("name", name), new XAttribute("id", id),
+                new XElement("bindings", new XElement("binding", new XAttribute("protocol", "http"), new XAttribute("bindingInformation", "*:" + port + ":")))));
+            created.Applications.Add("/", physicalPath);
+            return created;
         }
     }
 
-    public class Site
+    public class Site : ConfigurationElement
     {
-        internal Site(XElement element)
-        {
-            Element = element;
-        }
-
-        internal XElement Element { get; private set; }
-
         public string Name
         {
-            get { return (string)Element.Attribute("name"); }
+            get { return Attribute("name"); }
+        }
+
+        internal string Id
+        {
+            get { return Attribute("id"); }
         }
 
         public BindingCollection Bindings
@@ -127,33 +154,23 @@ namespace Microsoft.Web.Administration
 
         public ApplicationDefaults ApplicationDefaults
         {
-            get { return new ApplicationDefaults(ServerManager.Child(Element, "applicationDefaults")); }
+            get { return new ApplicationDefaults { Element = ServerManager.Child(Element, "applicationDefaults") }; }
         }
     }
 
-    public class ApplicationDefaults
+    public class ApplicationDefaults : ConfigurationElement
     {
-        private readonly XElement _element;
-
-        internal ApplicationDefaults(XElement element)
-        {
-            _element = element;
-        }
-
         public string ApplicationPoolName
         {
-            get { return (string)_element.Attribute("applicationPool"); }
-            set { _element.SetAttributeValue("applicationPool", value); }
+            get { return Attribute("applicationPool"); }
+            set { Element.SetAttributeValue("applicationPool", value); }
         }
     }
 
-    public class ApplicationCollection : IEnumerable<Application>
+    public class ApplicationCollection : ConfigurationElementCollectionBase<Application>
     {
-        private readonly XElement _site;
-
-        internal ApplicationCollection(XElement site)
+        internal ApplicationCollection(XElement site) : base(site, "application")
         {
-            _site = site;
         }
 
         /// <summary>
@@ -161,51 +178,23 @@ namespace Microsoft.Web.Administration
         /// </summary>
         public Application Add(string path, string physicalPath)
         {
-            XElement element = new XElement("application", new XAttribute("path", path),
-                new XElement("virtualDirectory", new XAttribute("path", "/"), new XAttribute("physicalPath", physicalPath)));
-            _site.Add(element);
-            return new Application(element);
-        }
-
-        public IEnumerator<Application> GetEnumerator()
-        {
-            return _site.Elements("application").Select(application => new Application(application)).ToList().GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
+            return Add(new XElement("application", new XAttribute("path", path),
+                new XElement("virtualDirectory", new XAttribute("path", "/"), new XAttribute("physicalPath", physicalPath))));
         }
     }
 
-    public class Application
+    public class Application : ApplicationDefaults
     {
-        private readonly XElement _element;
-
-        internal Application(XElement element)
-        {
-            _element = element;
-        }
-
         public string Path
         {
-            get { return (string)_element.Attribute("path"); }
-        }
-
-        public string ApplicationPoolName
-        {
-            get { return (string)_element.Attribute("applicationPool"); }
-            set { _element.SetAttributeValue("applicationPool", value); }
+            get { return Attribute("path"); }
         }
     }
 
-    public class BindingCollection : IEnumerable<Binding>
+    public class BindingCollection : ConfigurationElementCollectionBase<Binding>
     {
-        private readonly XElement _bindings;
-
-        internal BindingCollection(XElement bindings)
+        internal BindingCollection(XElement bindings) : base(bindings, "binding")
         {
-            _bindings = bindings;
         }
 
         /// <summary>
@@ -213,40 +202,16 @@ namespace Microsoft.Web.Administration
         /// </summary>
         public Binding Add(string bindingInformation, byte[] certificateHash, string certificateStoreName)
         {
-            XElement element = new XElement("binding", new XAttribute("protocol", "https"), new XAttribute("bindingInformation", bindingInformation),
-                new XAttribute("certificateHash", BitConverter.ToString(certificateHash).Replace("-", "")), new XAttribute("certificateStoreName", certificateStoreName));
-            _bindings.Add(element);
-            return new Binding(element);
-        }
-
-        public void Remove(Binding binding)
-        {
-            binding.Element.Remove();
-        }
-
-        public IEnumerator<Binding> GetEnumerator()
-        {
-            return _bindings.Elements("binding").Select(binding => new Binding(binding)).GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
+            return Add(new XElement("binding", new XAttribute("protocol", "https"), new XAttribute("bindingInformation", bindingInformation),
+                new XAttribute("certificateHash", BitConverter.ToString(certificateHash).Replace("-", "")), new XAttribute("certificateStoreName", certificateStoreName)));
         }
     }
 
-    public class Binding
+    public class Binding : ConfigurationElement
     {
-        internal Binding(XElement element)
-        {
-            Element = element;
-        }
-
-        internal XElement Element { get; private set; }
-
         public string Protocol
         {
-            get { return (string)Element.Attribute("protocol"); }
+            get { return Attribute("protocol"); }
         }
 
         /// <summary>
@@ -256,7 +221,7 @@ namespace Microsoft.Web.Administration
         {
             get
             {
-                string[] parts = ((string)Element.Attribute("bindingInformation")).Split(':');
+                string[] parts = Attribute("bindingInformation").Split(':');
                 return new IPEndPoint(parts[0] == "*" ? IPAddress.Any : IPAddress.Parse(parts[0]), int.Parse(parts[1]));
             }
         }
@@ -285,23 +250,16 @@ namespace Microsoft.Web.Administration
             }
             foreach (string name in sectionPath.Split('/'))
                 element = ServerManager.Child(element, name);
-            return new ConfigurationSection(element);
+            return new ConfigurationSection { Element = element };
         }
     }
 
-    public class ConfigurationSection
+    public class ConfigurationSection : ConfigurationElement
     {
-        private readonly XElement _element;
-
-        internal ConfigurationSection(XElement element)
-        {
-            _element = element;
-        }
-
         public object this[string attributeName]
         {
-            get { return (string)_element.Attribute(attributeName); }
-            set { _element.SetAttributeValue(attributeName, value); }
+            get { return Attribute(attributeName); }
+            set { Element.SetAttributeValue(attributeName, value); }
         }
     }
 }
