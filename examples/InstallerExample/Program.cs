@@ -15,32 +15,13 @@ namespace InstallerExample
     {
         public static int Main()
         {
-            string programs = Path.GetFullPath(typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "WindowsPrograms").Value);
             string iisConfig = Path.Combine(Path.GetTempPath(), "applicationHost.config");
             string commands = Path.Combine(Path.GetTempPath(), "windows-programs.log");
             string actionLog = Path.Combine(Path.GetTempPath(), "GarbeniaMobileCredential.log");
             File.Delete(iisConfig);
             File.Delete(commands);
             File.Delete(actionLog);
-
-            // The machine the installer runs on: its Windows folder, its drive and the installer's
-            // working folder are the stand-ins' folder.
-            Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(programs, "Windows"));
-            Environment.SetEnvironmentVariable("windir", Path.Combine(programs, "Windows"));
-            Environment.SetEnvironmentVariable("SystemDrive", programs);
-            Environment.SetEnvironmentVariable(ServerManager.ConfigFileVariable, iisConfig);
-            Environment.SetEnvironmentVariable("WINDOWS_PROGRAMS_RECORD", commands);
-            Environment.CurrentDirectory = programs;
-
-            var session = new Session();
-            session["CA_WEBSITENAME"] = "Default Web Site";
-            session["CA_WEBSITEDIR"] = "/srv/www/MobileCredential";
-            session["CA_WEBSITEPORT"] = "8080";
-            session["CA_WEBSITEPORTSSL"] = "8443";
-            session["CA_APPPOOLNAME"] = "MobileCredentialPool";
-            session["CA_WEBAPPNAME"] = "MobileCredential";
-            session["CA_ENABLESSL"] = "true";
-            session["CA_INSTALLDIR"] = programs;
+            Session session = Prepare(iisConfig, commands, Console.Out);
 
             long commandsRead = 0, actionLogRead = 0;
             foreach (string action in new[] { "InstallIIS", "CreateWebsite", "SetApplicationPool", "ConfigureApplicationPool", "EnableSSL", "RequireSSL", "DeleteWebsite" })
@@ -61,6 +42,33 @@ namespace InstallerExample
                 Console.WriteLine("-- IIS configuration:\n" + (File.Exists(iisConfig) ? File.ReadAllText(iisConfig) : "(none)"));
             }
             return 0;
+        }
+
+        /// <summary>
+        /// The machine the installer runs on, whose Windows folder, drive and working folder are the
+        /// stand-ins' folder, with IIS's configuration and the launched commands in the given files;
+        /// and the session, its properties set as the installer sets them.
+        /// </summary>
+        public static Session Prepare(string iisConfig, string commands, TextWriter log)
+        {
+            string programs = Path.GetFullPath(typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "WindowsPrograms").Value);
+            Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(programs, "Windows"));
+            Environment.SetEnvironmentVariable("windir", Path.Combine(programs, "Windows"));
+            Environment.SetEnvironmentVariable("SystemDrive", programs);
+            Environment.SetEnvironmentVariable(ServerManager.ConfigFileVariable, iisConfig);
+            Environment.SetEnvironmentVariable("WINDOWS_PROGRAMS_RECORD", commands);
+            Environment.CurrentDirectory = programs;
+
+            var session = new Session(log);
+            session["CA_WEBSITENAME"] = "Default Web Site";
+            session["CA_WEBSITEDIR"] = "/srv/www/MobileCredential";
+            session["CA_WEBSITEPORT"] = "8080";
+            session["CA_WEBSITEPORTSSL"] = "8443";
+            session["CA_APPPOOLNAME"] = "MobileCredentialPool";
+            session["CA_WEBAPPNAME"] = "MobileCredential";
+            session["CA_ENABLESSL"] = "true";
+            session["CA_INSTALLDIR"] = programs;
+            return session;
         }
 
         /// <summary>

@@ -23,24 +23,12 @@ namespace Backend.Tests
         private readonly string _iisConfig = Path.GetTempFileName();
         private readonly string _commands = Path.GetTempFileName();
         private readonly string _workingFolder = Environment.CurrentDirectory;
-        private readonly Session _session = new Session(new StringWriter());
+        private readonly Session _session;
 
         public InstallerTests()
         {
-            string programs = WebAppHost.Folder("WindowsPrograms");
             File.Delete(_iisConfig);
-            Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(programs, "Windows"));
-            Environment.SetEnvironmentVariable(ServerManager.ConfigFileVariable, _iisConfig);
-            Environment.SetEnvironmentVariable("WINDOWS_PROGRAMS_RECORD", _commands);
-            Environment.CurrentDirectory = programs;
-            _session["CA_WEBSITENAME"] = "Default Web Site";
-            _session["CA_WEBSITEDIR"] = "/srv/www/MobileCredential";
-            _session["CA_WEBSITEPORT"] = "8080";
-            _session["CA_WEBSITEPORTSSL"] = "8443";
-            _session["CA_APPPOOLNAME"] = "MobileCredentialPool";
-            _session["CA_WEBAPPNAME"] = "MobileCredential";
-            _session["CA_ENABLESSL"] = "true";
-            _session["CA_INSTALLDIR"] = programs;
+            _session = InstallerExample.Program.Prepare(_iisConfig, _commands, new StringWriter());
         }
 
         public void Dispose()
