@@ -95,6 +95,18 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void ExampleWorksAgainstTheServer()
+        {
+            int doors = _server.State["doors"].Count(), people = _server.State["people"].Count();
+            string[] args = { "127.0.0.1", _server.Port.ToString(), "IntelliM", "admin", "admin" };
+            Assert.Equal(0, IntellimAccessApiExample.Program.Main(args));
+            Assert.Equal(doors + 1, _server.State["doors"].Count());
+            Assert.Equal(people + 1, _server.State["people"].Count());
+            args[4] = "wrong";
+            Assert.Equal(1, IntellimAccessApiExample.Program.Main(args));
+        }
+
+        [Fact]
         public void SignsInAgainWhenTheSessionIsLost()
         {
             Assert.Equal("8.2.1.0", _api.Version.GetVersion(_admin));
