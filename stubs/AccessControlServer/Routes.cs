@@ -153,7 +153,7 @@ namespace AccessControlServer
             _routes["systemsettings/getsiteid.ashx"] = r => new Reply(200, (string)State["system"]["systemId"]);
 
             // Video
-            _routes["API/VideoAPI/GetCameras"] = r => ExtJs(true, Collection(Cameras(r), Cameras(r).Count()));
+            _routes["API/VideoAPI/GetCameras"] = r => ExtJs(true, Page(Cameras(r), r));
             _routes["API/VideoAPI/GetVideoSystems"] = r => ExtJs(true, Page(Rows("videoSystems", v => Ids(r, "ids").Count == 0 || Ids(r, "ids").Contains((string)v["id"])), r));
             _routes["API/VideoAPI/CreateVideoSystem"] = r => SaveVideoSystem(r, null);
             _routes["API/VideoAPI/UpdateVideoSystem"] = r => SaveVideoSystem(r, Row("videoSystems", r["id"]));
@@ -182,14 +182,9 @@ namespace AccessControlServer
             return ExtJs(true, new JObject { ["id"] = Drop(row)["id"], ["removed"] = true });
         }
 
-        private static Reply Refused(string message)
-        {
-            return new Reply(403, "Access is denied: " + message);
-        }
-
         private static Reply AsAdministrator(Request r, Func<Reply> answer)
         {
-            return (string)r.Operator["role"] == "Administrator" ? answer() : Refused((string)r.Operator["username"] + " is no administrator");
+            return (string)r.Operator["role"] == "Administrator" ? answer() : new Reply(403, "Access is denied: " + r.Operator["username"] + " is no administrator");
         }
 
         #region Phones (002)
@@ -459,13 +454,18 @@ namespace AccessControlServer
         /// </summary>
         private JObject CreatePerson(JObject person)
         {
-            string refusal = string.IsNullOrEmpty((string)person["personalInfo"]?["lastName"]) ? "A last name is required"
-                : !string.IsNullOrEmpty((string)person["externalId"]) && Row("people", (string)person["externalId"], "externalId") != null ? "External id " + person["externalId"] + " is in use" : null;
+            string refusal = Refusal(person);
             if (refusal != null)
                 return new JObject { ["success"] = false, ["recordId"] = 0, ["errorMsg"] = refusal };
             Add("people", person);
             SetGroups(person);
             return new JObject { ["success"] = true, ["recordId"] = person["id"], ["errorMsg"] = "" };
+        }
+
+        private string Refusal(JObject person)
+        {
+            return string.IsNullOrEmpty((string)person["personalInfo"]?["lastName"]) ? "A last name is required"
+                : !string.IsNullOrEmpty((string)person["externalId"]) && Row("people", (string)person["externalId"], "externalId") != null ? "External id " + person["externalId"] + " is in use" : null;
         }
 
         /// <summary>
@@ -504,7 +504,7 @@ namespace AccessControlServer
 
         /// <summary>
         /// People in bulk: each as CreatePerson takes it, joining the groups it names (made when
-        /// missing); with ValidateOnly nothing is kept.
+        /// missing); with ValidateOnly each is only checked.
         /// </summary>
         private Reply BulkInsert(Request r)
         {
@@ -517,24 +517,21 @@ namespace AccessControlServer
                     ["externalId"] = row["externalId"],
                     ["personalInfo"] = new JObject { ["firstName"] = row["firstName"], ["lastName"] = row["lastName"], ["employeeId"] = row["employeeId"], ["department"] = row["department"], ["title"] = row["title"] },
                     ["contactInfo"] = new JObject { ["primaryEmail"] = row["primaryEmail"], ["company"] = row["company"] },
-                    ["wiegandCredentials"] = row["wiegandCredentials"] ?? new JArray(),
-                    ["groupInfo"] = new JObject { ["groupsToAdd"] = new JArray((row["groupNames"] ?? new JArray()).Select(n => (Row("groups", (string)n, "name") ?? Add("groups", new JObject { ["name"] = n, ["members"] = new JArray() }))["id"])) }
+                    ["wiegandCredentials"] = row["wiegandCredentials"] ?? new JArray()
                 };
-                JObject result = "true".Equals(r["ValidateOnly"], StringComparison.OrdinalIgnoreCase) ? Validated(person) : CreatePerson(person);
-                if ((bool)result["success"])
-                    inserted++;
-                else
-                    errors.Add(row["externalId"] + ": " + result["errorMsg"]);
+                string refusal = Refusal(person);
+                if (refusal != null)
+                {
+                    errors.Add(row["externalId"] + ": " + refusal);
+                    continue;
+                }
+                inserted++;
+                if ("true".Equals(r["ValidateOnly"], StringComparison.OrdinalIgnoreCase))
+                    continue;
+                person["groupInfo"] = new JObject { ["groupsToAdd"] = new JArray((row["groupNames"] ?? new JArray()).Select(n => (Row("groups", (string)n, "name") ?? Add("groups", new JObject { ["name"] = n, ["members"] = new JArray() }))["id"])) };
+                CreatePerson(person);
             }
             return ExtJs(errors.Count == 0, new JObject { ["inserted"] = inserted, ["errors"] = errors });
-        }
-
-        private JObject Validated(JObject person)
-        {
-            JObject result = CreatePerson(person);
-            if ((bool)result["success"])
-                Drop(person);
-            return result;
         }
 
         private JArray Members(JObject group)
