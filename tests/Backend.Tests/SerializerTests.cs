@@ -61,6 +61,7 @@ namespace Backend.Tests
             Assert.Single(list);
             Assert.Equal(new List<string> { "east" }, list[0].Tags);
             Assert.Equal(2, list[0].Count);
+            Assert.Empty(_serializer.Deserialize<List<Item>>(_serializer.Serialize(new List<Item>(), SerializeFormat.Xml), SerializeFormat.Xml));
 
             document.LoadXml("<Item><Name>gate</Name><Count>5</Count></Item>");
             var fromNode = _serializer.Deserialize<Item>(document);

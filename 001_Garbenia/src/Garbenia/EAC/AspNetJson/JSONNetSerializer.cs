@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using System.Xml.Serialization;
 
@@ -76,12 +78,13 @@ namespace Garbenia.EAC.AspNetJson
 
     /// <summary>
     /// The Newtonsoft-backed serializer both WebSerializers use. XML goes through JSON: the object
-    /// is written under an element named Xml, and arrays carry json:Array so a list of one item
-    /// reads back as a list.
+    /// is written under an element named Xml, arrays carry json:Array so a list of one item reads
+    /// back as a list, and an empty array, which would leave no element, stands as one marked empty.
     /// </summary>
     public class JSONNetSerializer
     {
         private const string XmlRootName = "WebSerializerXmlContainer";
+        private const string EmptyArray = "@emptyArray";
 
         public string Serialize(object o, NamingStrategy naming = null)
         {
@@ -95,7 +98,10 @@ namespace Garbenia.EAC.AspNetJson
 
         public string XmlSerialize(object o, Encoding encoding)
         {
-            XmlDocument doc = JsonConvert.DeserializeXmlNode(Serialize(new { Xml = o }), XmlRootName, true);
+            JObject payload = JObject.Parse(Serialize(new { Xml = o }));
+            foreach (JArray empty in payload.Descendants().OfType<JArray>().Where(a => !a.HasValues).ToList())
+                empty.Replace(new JObject { [EmptyArray] = true });
+            XmlDocument doc = JsonConvert.DeserializeXmlNode(payload.ToString(Newtonsoft.Json.Formatting.None), XmlRootName, true);
             doc.InsertBefore(doc.CreateXmlDeclaration("1.0", encoding.WebName, null), doc.DocumentElement);
             return doc.OuterXml;
         }
@@ -104,7 +110,11 @@ namespace Garbenia.EAC.AspNetJson
         {
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(s);
-            return Deserialize<T>(XmlSerialize(doc));
+            JToken payload = JToken.Parse(XmlSerialize(doc));
+            if (payload is JContainer container)
+                foreach (JObject empty in container.Descendants().OfType<JObject>().Where(o => o.Count == 1 && o[EmptyArray] != null).ToList())
+                    empty.Replace(new JArray());
+            return Deserialize<T>(payload.ToString(Newtonsoft.Json.Formatting.None));
         }
 
         /// <summary>
