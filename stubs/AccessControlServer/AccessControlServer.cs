@@ -279,6 +279,15 @@ namespace AccessControlServer
         }
 
         /// <summary>
+        /// Rows whose field is among the ids the argument gives, or every row when it gives none.
+        /// </summary>
+        private static Func<JObject, bool> Among(Request r, string argument, string field = "id")
+        {
+            List<string> ids = Ids(r, argument);
+            return row => ids.Count == 0 || ids.Contains((string)row[field]);
+        }
+
+        /// <summary>
         /// The named arguments of a form, under camelCase names, leaving out those not sent.
         /// </summary>
         private static JObject Fields(Request r, params string[] names)

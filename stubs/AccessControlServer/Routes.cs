@@ -74,7 +74,7 @@ namespace AccessControlServer
             _routes["API/DoorsAPI/GetDoorBehaviors"] = r => Reply.Json(Rows("behaviors"));
             _routes["API/DoorsAPI/GetDoorTimeZones"] = r => Reply.Json(Rows("timeZones"));
             _routes["API/DoorsAPI/GetDoorTypeImage"] = r => Row("doorTypes", r["id"]) is JObject type ? Image((string)type["image"]) : new Reply(404, "404 - Not Found: door type " + r["id"]);
-            _routes["API/DoorsAPI/GetDoorSimpleStatusSearch"] = r => ExtJs(true, Page(Rows("doors", d => Ids(r, "doorIds").Count == 0 || Ids(r, "doorIds").Contains((string)d["id"])).Select(DoorStatus), r, "door"));
+            _routes["API/DoorsAPI/GetDoorSimpleStatusSearch"] = r => ExtJs(true, Page(Rows("doors", Among(r, "doorIds")).Select(DoorStatus), r, "door"));
             _routes["API/VideoAPI/GetReaders"] = r => Reply.Json(new JArray(Rows("readers").Select(Reader)));
             _routes["API/DoorsAPI/DeleteDevice"] = r => Row("doors", r["serialnumber"], "serialNumber") is JObject door
                 ? Removed(door) : ExtJs(false, null, "Unknown serial number " + r["serialnumber"]);
@@ -154,7 +154,7 @@ namespace AccessControlServer
 
             // Video
             _routes["API/VideoAPI/GetCameras"] = r => ExtJs(true, Page(Cameras(r), r));
-            _routes["API/VideoAPI/GetVideoSystems"] = r => ExtJs(true, Page(Rows("videoSystems", v => Ids(r, "ids").Count == 0 || Ids(r, "ids").Contains((string)v["id"])), r));
+            _routes["API/VideoAPI/GetVideoSystems"] = r => ExtJs(true, Page(Rows("videoSystems", Among(r, "ids")), r));
             _routes["API/VideoAPI/CreateVideoSystem"] = r => SaveVideoSystem(r, null);
             _routes["API/VideoAPI/UpdateVideoSystem"] = r => SaveVideoSystem(r, Row("videoSystems", r["id"]));
             _routes["API/VideoAPI/DeleteVideoSystem"] = r => Row("videoSystems", r["id"]) is JObject system
@@ -328,6 +328,15 @@ namespace AccessControlServer
             };
         }
 
+        /// <summary>
+        /// The doors the request names by id, or null when it names none or one that is unknown.
+        /// </summary>
+        private List<JObject> Doors(Request r)
+        {
+            List<JObject> doors = Ids(r, "doorIds").Select(id => Row("doors", id)).ToList();
+            return doors.Count == 0 || doors.Contains(null) ? null : doors;
+        }
+
         private Reply Download(List<string> ids)
         {
             List<JObject> doors = ids.Select(id => Row("doors", id)).ToList();
@@ -352,9 +361,9 @@ namespace AccessControlServer
         /// </summary>
         private Reply SetLocks(Request r, bool locked, bool lockdown)
         {
-            List<JObject> doors = Ids(r, "doorids").Select(id => Row("doors", id)).ToList();
-            if (doors.Count == 0 || doors.Contains(null))
-                return ExtJs(false, null, "Unknown door among " + r["doorids"]);
+            List<JObject> doors = Doors(r);
+            if (doors == null)
+                return ExtJs(false, null, "Unknown door among " + r["doorIds"]);
             JObject blocked = doors.FirstOrDefault(d => !locked && (bool)d["isLockdown"] && !"true".Equals(r["lockdownBypass"], StringComparison.OrdinalIgnoreCase));
             if (blocked != null)
                 return ExtJs(false, null, blocked["name"] + " is in lockdown");
@@ -364,8 +373,8 @@ namespace AccessControlServer
 
         private Reply SetOutputs(Request r, bool energized)
         {
-            List<JObject> doors = Ids(r, "doorIds").Select(id => Row("doors", id)).ToList();
-            if (doors.Count == 0 || doors.Contains(null))
+            List<JObject> doors = Doors(r);
+            if (doors == null)
                 return ExtJs(false, null, "Unknown door among " + r["doorIds"]);
             List<string> outputs = Ids(r, "ioNames").Concat(Ids(r, "ioIds")).ToList();
             doors.ForEach(d => outputs.ForEach(o => d["outputs"][o] = energized));
@@ -374,8 +383,8 @@ namespace AccessControlServer
 
         private Reply ModifyCardAccess(Request r)
         {
-            List<JObject> doors = Ids(r, "doorIds").Select(id => Row("doors", id)).ToList();
-            if (doors.Count == 0 || doors.Contains(null))
+            List<JObject> doors = Doors(r);
+            if (doors == null)
                 return ExtJs(false, null, "Unknown door among " + r["doorIds"]);
             string card = r["siteCode"] + ":" + r["cardCode"];
             bool prevent = "true".Equals(r["preventAccess"], StringComparison.OrdinalIgnoreCase);
@@ -653,12 +662,11 @@ namespace AccessControlServer
         {
             DateTime from, to;
             bool hasFrom = DateTime.TryParse(r["startTimeUTC"], out from), hasTo = DateTime.TryParse(r["endTimeUTC"], out to);
-            List<string> doors = Ids(r, "doorIds"), people = Ids(r, "personIds");
+            Func<JObject, bool> doors = Among(r, "doorIds", "doorId"), people = Among(r, "personIds", "personId");
             List<string> reasons = Ids(r, "reasonIds").Select(id => (string)Row("eventReasons", id)?["name"]).ToList();
             IEnumerable<JObject> events = Rows("events", e => (int)e["severity"] >= int.Parse(r["minAlarmValue"] ?? "0")
                 && (!hasFrom || (DateTime)e["createdUTC"] >= from.ToUniversalTime()) && (!hasTo || (DateTime)e["createdUTC"] <= to.ToUniversalTime())
-                && (doors.Count == 0 || doors.Contains((string)e["doorId"])) && (people.Count == 0 || people.Contains((string)e["personId"]))
-                && (reasons.Count == 0 || reasons.Contains((string)e["reason"])));
+                && doors(e) && people(e) && (reasons.Count == 0 || reasons.Contains((string)e["reason"])));
             return ExtJs(true, Page(events, r, "id"));
         }
 
@@ -730,9 +738,9 @@ namespace AccessControlServer
 
         private IEnumerable<JObject> Cameras(Request r)
         {
-            List<string> ids = Ids(r, "cameraIds"), systems = Ids(r, "videoSystemIds");
+            Func<JObject, bool> ids = Among(r, "cameraIds"), systems = Among(r, "videoSystemIds", "applianceId");
             List<string> readers = Rows("readers", reader => (string)reader["doorId"] == r["doorId"]).Select(reader => (string)reader["id"]).ToList();
-            return Rows("cameras", c => (ids.Count == 0 || ids.Contains((string)c["id"])) && (systems.Count == 0 || systems.Contains((string)c["applianceId"]))
+            return Rows("cameras", c => ids(c) && systems(c)
                     && (!Given(r, "doorId") || Rows("cameraLinks", l => (string)l["cameraId"] == (string)c["id"] && readers.Contains((string)l["readerId"])).Any()))
                 .Select(c => Merge((JObject)c.DeepClone(), new JObject
                 {
