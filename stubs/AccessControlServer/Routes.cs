@@ -122,7 +122,8 @@ namespace AccessControlServer
             _routes["API/EventsAPI/GenerateEvent"] = r => ExtJs(true, new JObject { ["eventId"] = NewEvent(Fields(r, "category", "manufacturer", "author", "action", "reason", "result", "device", "siteCode", "cardCode", "doorId", "credentialId", "systemZoneId"), r["createdUTC"])["id"] });
             _routes["API/EventsAPI/RaiseAlarm"] = r => Row("events", r["eventId"]) is JObject e
                 ? ExtJs(true, Merge(e, new JObject { ["severity"] = int.Parse(r["severity"]), ["isAlarm"] = true })) : ExtJs(false, null, "Unknown event " + r["eventId"]);
-            _routes["API/EventsAPI/GetEvents"] = r => ExtJs(true, Since(r, e => !DateTime.TryParse(r["latestPersistedUtc"], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out DateTime from) || (DateTime)e["createdUTC"] >= from));
+            _routes["API/EventsAPI/GetEvents"] = r => DateTime.TryParse(r["latestPersistedUtc"], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out DateTime from)
+                ? ExtJs(true, Since(r, e => (DateTime)e["createdUTC"] >= from)) : ExtJs(true, Since(r, e => true));
             _routes["API/EventsAPI/GetEventsSinceId"] = r => ExtJs(true, Since(r, e => true));
             _routes["API/EventsAPI/GetEventsSummarySinceId"] = r => ExtJs(true, Since(r, e => (int)e["severity"] >= int.Parse(r["minAlarmValue"] ?? "0")));
             _routes["API/EventsAPI/GetEventHistory"] = EventHistory;
