@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Web.Administration;
 using Xunit;
@@ -97,6 +98,9 @@ namespace Backend.Tests
             Actions.CreateWebsite(_session);
             Assert.Equal(ActionResult.Success, Actions.EnableSSL(_session));
             Assert.Equal("selfssl7.exe \"/Q\" \"/T\" \"/I\" \"/S\" \"Default Web Site\" \"/V\" \"3650\" \"/P\" \"8443\"", File.ReadAllLines(_commands).Single());
+            var https = XDocument.Load(_iisConfig).Descendants("binding").Single(b => (string)b.Attribute("protocol") == "https");
+            Assert.Equal("*:8443:", (string)https.Attribute("bindingInformation"));
+            Assert.Matches("^[0-9A-F]{40}$", (string)https.Attribute("certificateHash"));
             Assert.Equal("Ssl", AccessFlags("Default Web Site/MobileCredential"));
 
             _session["CA_ENABLESSL"] = "false";
