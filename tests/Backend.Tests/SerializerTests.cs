@@ -67,6 +67,8 @@ namespace Backend.Tests
             var fromNode = _serializer.Deserialize<Item>(document);
             Assert.Equal("gate", fromNode.Name);
             Assert.Equal(5, fromNode.Count);
+            document.LoadXml(_serializer.Serialize(new Item { Name = "gate", Tags = new List<string>() }, SerializeFormat.Xml));
+            Assert.Empty(_serializer.Deserialize<Item>(document.DocumentElement["Xml"]).Tags);
         }
 
         [Fact]

@@ -110,19 +110,20 @@ namespace Garbenia.EAC.AspNetJson
         {
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(s);
-            JToken payload = JToken.Parse(XmlSerialize(doc));
-            if (payload is JContainer container)
-                foreach (JObject empty in container.Descendants().OfType<JObject>().Where(o => o.Count == 1 && o[EmptyArray] != null).ToList())
-                    empty.Replace(new JArray());
-            return Deserialize<T>(payload.ToString(Newtonsoft.Json.Formatting.None));
+            return Deserialize<T>(XmlSerialize(doc));
         }
 
         /// <summary>
-        /// Returns the node (a document: its root element) as JSON, without that element's name.
+        /// Returns the node (a document: its root element) as JSON, without that element's name; an
+        /// element marked empty is an empty array again.
         /// </summary>
         public string XmlSerialize(XmlNode node)
         {
-            return JsonConvert.SerializeXmlNode((node as XmlDocument)?.DocumentElement ?? node, Newtonsoft.Json.Formatting.None, true);
+            JToken payload = JToken.Parse(JsonConvert.SerializeXmlNode((node as XmlDocument)?.DocumentElement ?? node, Newtonsoft.Json.Formatting.None, true));
+            if (payload is JContainer container)
+                foreach (JObject empty in container.Descendants().OfType<JObject>().Where(o => o.Count == 1 && o[EmptyArray] != null).ToList())
+                    empty.Replace(new JArray());
+            return payload.ToString(Newtonsoft.Json.Formatting.None);
         }
 
         private static JsonSerializerSettings Settings(NamingStrategy naming)
