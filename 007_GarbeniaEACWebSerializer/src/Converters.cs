@@ -290,9 +290,7 @@ namespace Garbenia.EAC.WebSerializer
             {
                 if (reader.TokenType == JsonToken.PropertyName)
                 {
-                    // The key is written now and the value is appended by a later token.
-                    result += string.Format("&{0}.{1}", tokenName, reader.Value);
-
+                    // The following value token writes "&prefix.name=value".
                     valueName = reader.Value.ToString();
                     continue;
                 }
@@ -302,7 +300,7 @@ namespace Garbenia.EAC.WebSerializer
 
                 if (reader.TokenType == JsonToken.StartArray)
                 {
-                    result += "=";
+                    result += string.Format("&{0}.{1}=", tokenName, valueName);
 
                     reader.Read();
 
@@ -324,7 +322,7 @@ namespace Garbenia.EAC.WebSerializer
                 if (reader.TokenType == JsonToken.StartObject)
                 {
                     if (reader.Depth > depth)
-                        result = JsonObjectToRequestQuery(valueName, reader.Depth, result, sr, reader);
+                        result = JsonObjectToRequestQuery(tokenName + "." + valueName, reader.Depth, result, sr, reader);
 
                     continue;
                 }
@@ -334,7 +332,7 @@ namespace Garbenia.EAC.WebSerializer
 
                 var value = HttpUtility.UrlEncode(reader.Value?.ToString());
 
-                result += string.Format("={0}", value);
+                result += string.Format("&{0}.{1}={2}", tokenName, valueName, value);
             }
             return result;
         }

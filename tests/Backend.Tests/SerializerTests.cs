@@ -80,6 +80,8 @@ namespace Backend.Tests
             var back = _serializer.Deserialize<Item>("Name=door&Count=2&Tags=east&Child.Name=reader", SerializeFormat.RequestQuery);
             Assert.Equal(new List<string> { "east" }, back.Tags);
             Assert.Equal("reader", back.Child.Name);
+            _item.Child.Child = new Item { Name = "sensor" };
+            Assert.Equal("sensor", _serializer.Deserialize<Item>(_serializer.Serialize(_item, SerializeFormat.RequestQuery), SerializeFormat.RequestQuery).Child.Child.Name);
 
             Assert.Equal("x.a=1&x.b=2", _serializer.BindRequestQuery("a=1&b=2", "x"));
         }
@@ -184,6 +186,8 @@ namespace Backend.Tests
             Assert.Equal("Count=0&Lock=2&Ids=1,2&Name=", _serializer.Serialize(new DoorQuery { Lock = LockStatus.Locked, Ids = new List<string> { "1", "2" } }, SerializeFormat.RequestQuery));
             Assert.Equal(new List<string> { "1", "2" }, _serializer.Deserialize<DoorQuery>("Ids=1,2", SerializeFormat.RequestQuery).Ids);
             Assert.Equal("a,b", _serializer.Deserialize<DoorQuery>("Name=a,b", SerializeFormat.RequestQuery, false).Name);
+            var door = new Item { Name = "door", Child = new Item { Name = "reader", Child = new Item { Name = "sensor" } } };
+            Assert.Equal("sensor", _serializer.Deserialize<Item>(_serializer.Serialize(door, SerializeFormat.RequestQuery), SerializeFormat.RequestQuery).Child.Child.Name);
             Assert.Equal("p.Count=1", _serializer.BindRequestQuery("Count=1", "p"));
         }
 

@@ -224,9 +224,8 @@ namespace Garbenia.EAC.AspNetJson
             {
                 if (reader.TokenType == JsonToken.PropertyName) 
                 {
-                    // Writes "&prefix.name" now, and the following value token adds "=value". E.g.
-                    // {"a":{"b":1}} gives "a.b=1".
-                    result = string.Format("{0}&{1}.{2}", result, tokenName, reader.Value);
+                    // The following value token writes "&prefix.name=value". E.g. {"a":{"b":1}}
+                    // gives "a.b=1".
                     lastTokenName = reader.Value.ToString();
                 } 
                 else if (reader.TokenType == JsonToken.StartConstructor | reader.TokenType == JsonToken.EndConstructor) 
@@ -235,7 +234,7 @@ namespace Garbenia.EAC.AspNetJson
                 } 
                 else if (reader.TokenType == JsonToken.StartArray) 
                 {
-                    result = string.Format("{0}={1}", result, "");
+                    result = string.Format("{0}&{1}.{2}=", result, tokenName, lastTokenName);
                     reader.Read();
                     while (reader.TokenType != JsonToken.EndArray) 
                     {
@@ -254,9 +253,9 @@ namespace Garbenia.EAC.AspNetJson
                     {
                         if (reader.Depth > depth)
                         {
-                            // Deeper objects take the last property name as their new prefix, so
-                            // "a.b.c" yields "&b.c" and loses the outer "a".
-                            result = Converters.JsonObjectToRequestQuery(lastTokenName, reader.Depth, result, sr, reader);                            
+                            // Deeper objects add the last property name to the prefix, so
+                            // {"a":{"b":{"c":1}}} gives "a.b.c=1".
+                            result = Converters.JsonObjectToRequestQuery(tokenName + "." + lastTokenName, reader.Depth, result, sr, reader);                            
                         }                        
                     }
                     else 
@@ -266,7 +265,7 @@ namespace Garbenia.EAC.AspNetJson
                         if (reader.TokenType == JsonToken.EndObject)
                             return result;
                         else
-                            result = string.Format("{0}={1}", result, reader.Value);
+                            result = string.Format("{0}&{1}.{2}={3}", result, tokenName, lastTokenName, reader.Value);
                     }
                 }
             }
