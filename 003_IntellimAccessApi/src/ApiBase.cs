@@ -396,9 +396,9 @@ namespace IntellimAccess.Api
         }
 
         /// <summary>
-        /// Values are appended raw, without URL encoding. A blank value is dropped unless addBlank
-        /// is set, in which case it becomes "name=". Example: "a=1", then name "b" with value "2",
-        /// gives "a=1&amp;b=2".
+        /// Values are URL-encoded, so "R&amp;D" is sent as "R%26D". A blank value is dropped unless
+        /// addBlank is set, in which case it becomes "name=". Example: "a=1", then name "b" with
+        /// value "2", gives "a=1&amp;b=2".
         /// </summary>
         protected void AddArgument(ref string argument, string name, string value, bool addBlank = false)
         {
@@ -411,7 +411,7 @@ namespace IntellimAccess.Api
             }
 
             argument += argument.Length > 0 ? "&" : "";
-            argument += name + "=" + value;
+            argument += name + "=" + System.Web.HttpUtility.UrlEncode(value);
         }
 
         protected void AddArgument(ref string argument, string name, int? value, bool addBlank = false)

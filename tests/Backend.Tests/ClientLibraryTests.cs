@@ -379,8 +379,10 @@ namespace Backend.Tests
         [Fact]
         public void EmailIsSentPlainOrFromATemplate()
         {
-            var sent = JObject.Parse(_api.Email.SendEmail(new EmailContract { Subject = "Hi", Body = "Hello", ToRecipients = new List<string> { "ops@example.com", "" } }, _admin));
+            var sent = JObject.Parse(_api.Email.SendEmail(new EmailContract { Subject = "R&D news", Body = "Tom & Jerry + friends = 100%", ToRecipients = new List<string> { "ops@example.com", "" } }, _admin));
             Assert.Equal(new[] { "ops@example.com" }, sent["data"]["to"].Select(t => (string)t));
+            Assert.Equal("R&D news", (string)sent["data"]["subject"]);
+            Assert.Equal("Tom & Jerry + friends = 100%", (string)sent["data"]["body"]);
             Assert.Contains("Not an e-mail address", _api.Email.SendEmail(new EmailContract { ToRecipients = new List<string> { "nobody" } }, _admin));
 
             int person = NewPerson("Mailed", "mailed@example.com");
