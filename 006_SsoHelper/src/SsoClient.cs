@@ -32,8 +32,8 @@ namespace SsoHelper
     {
       string accessToken = string.Empty;
       TokenClient tokenClient = new TokenClient(new System.Net.Http.HttpClient(), new TokenClientOptions { Address = SsoConfig.SsoTokenUri, ClientId = SsoConfig.SsoClientId, ClientSecret = SsoConfig.SsoSecret });
-      // Blocks on the async call with .Result, so a failure surfaces as an AggregateException
-      // rather than a null response.
+      // Blocks on the async call with .Result. A refusal (wrong password or secret) or an
+      // unreachable server comes back as an error response with no access token, not an exception.
       var tokenResponse = tokenClient.RequestPasswordTokenAsync(username, password,
         "api_access"
       ).Result;
