@@ -76,8 +76,13 @@ namespace AccessControlServer
             _routes["API/DoorsAPI/GetDoorTypeImage"] = r => Row("doorTypes", r["id"]) is JObject type ? Image((string)type["image"]) : new Reply(404, "404 - Not Found: door type " + r["id"]);
             _routes["API/DoorsAPI/GetDoorSimpleStatusSearch"] = r => ExtJs(true, Page(Rows("doors", Among(r, "doorIds")).Select(DoorStatus), r, "door"));
             _routes["API/VideoAPI/GetReaders"] = r => Reply.Json(new JArray(Rows("readers").Select(Reader)));
-            _routes["API/DoorsAPI/DeleteDevice"] = r => Row("doors", r["serialnumber"], "serialNumber") is JObject door
-                ? Removed(door) : ExtJs(false, null, "Unknown serial number " + r["serialnumber"]);
+            _routes["API/DoorsAPI/DeleteDevice"] = r =>
+            {
+                if (!(Row("doors", r["serialnumber"], "serialNumber") is JObject door))
+                    return ExtJs(false, null, "Unknown serial number " + r["serialnumber"]);
+                Rows("readers", reader => (string)reader["doorId"] == (string)door["id"]).ToList().ForEach(reader => reader.Remove());
+                return Removed(door);
+            };
             _routes["API/DoorBehaviorsAPI/GetDoorsInBehavior"] = r => ExtJs(true, Page(Rows("doors", d => (string)d["behaviorId"] == r["id"]).Select(d => new JObject { ["id"] = d["id"] }), r, "id"));
 
             // People and users
