@@ -7,8 +7,8 @@ namespace Garbenia.EAC.MobileCredential
     public class MvcApplication : System.Web.HttpApplication
     {
         /// <summary>
-        /// Turns on RequireHttps unless the RequireSSL setting parses as false. MyConvert.ToBoolean
-        /// gives false for a missing or empty setting, so leaving the key out turns HTTPS off.
+        /// Turns on RequireHttps unless the RequireSSL setting parses as false. A missing or empty
+        /// setting keeps the default, HTTPS on.
         /// </summary>
         public static void RegisterGlobalFilters(GlobalFilterCollection filters)
         {
@@ -16,7 +16,8 @@ namespace Garbenia.EAC.MobileCredential
             var requireSsl = true;
             try
             {
-                requireSsl = Classes.MyConvert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["RequireSSL"]);
+                var setting = System.Configuration.ConfigurationManager.AppSettings["RequireSSL"];
+                requireSsl = string.IsNullOrEmpty(setting) || Classes.MyConvert.ToBoolean(setting);
             }
             catch { }
 
