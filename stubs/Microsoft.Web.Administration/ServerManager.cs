@@ -13,7 +13,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
 {
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         public const string ConfigFileVariable = "IIS_APPLICATIONHOST_CONFIG";
 
@@ -41,6 +41,11 @@ namespace Microsoft.Web.Administration
                 throw new InvalidOperationException("No IIS configuration file: set " + ConfigFileVariable);
             _document.Save(_file);
         }
+
+        /// <summary>
+        /// Nothing to release: the file is read whole when the manager is made.
+        /// </summary>
+        public void Dispose() { }
 
         /// <summary>
         /// The child element of that name, made when it is missing.

@@ -175,6 +175,33 @@ namespace Backend.Tests
             var reply = _host.Send("GET", "Credential/Heartbeat", secure: false);
             Assert.Equal(302, reply.Status);
             Assert.StartsWith("https://", reply.Location);
+
+            // This process's configuration has no RequireSSL setting: HTTPS stays required.
+            var filters = new System.Web.Mvc.GlobalFilterCollection();
+            Garbenia.EAC.MobileCredential.MvcApplication.RegisterGlobalFilters(filters);
+            Assert.Contains(filters, filter => filter.Instance is System.Web.Mvc.RequireHttpsAttribute);
+        }
+
+        [Fact]
+        public void AspNetAttributeRoutesStartWithTheControllerAndKeepTheirNamesApart()
+        {
+            var routes = new System.Web.Routing.RouteCollection();
+            BaseController.GenerateRoutesUsingAspNetAttributes(typeof(ProbeController), ref routes);
+            BaseController.GenerateRoutesUsingAspNetAttributes(typeof(PanelController), ref routes);
+            Assert.Equal(new[] { "Panel/Ping/{id}", "Probe/Open/{id}", "Probe/Ping/{id}", "Probe/Ping/{id}" },
+                routes.OfType<System.Web.Routing.Route>().Select(route => route.Url).OrderBy(url => url));
+        }
+
+        public class ProbeController : System.Web.Mvc.Controller
+        {
+            [System.Web.Mvc.HttpGet] public System.Web.Mvc.ActionResult Ping() { return null; }
+            [System.Web.Mvc.HttpPost] public System.Web.Mvc.ActionResult Ping(string id) { return null; }
+            [System.Web.Mvc.HttpPut, System.Web.Mvc.ActionName("Open")] public System.Web.Mvc.ActionResult Unlock() { return null; }
+        }
+
+        public class PanelController : System.Web.Mvc.Controller
+        {
+            [System.Web.Mvc.HttpGet] public System.Web.Mvc.ActionResult Ping() { return null; }
         }
 
         [Fact]

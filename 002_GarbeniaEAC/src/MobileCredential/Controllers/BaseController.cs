@@ -18,8 +18,8 @@ namespace Garbenia.EAC.MobileCredential.Controllers
         
         /// <summary>
         /// Resolves the loopback URL of this IIS site. It takes the first https binding, then the
-        /// first http binding, then falls back to https port 443. It opens ServerManager on every
-        /// read.
+        /// first http binding, then falls back to https port 443. It opens (and disposes) a
+        /// ServerManager on every read.
         /// </summary>
         protected static string BaseUrl
         {
@@ -29,7 +29,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
 
                 var found = false;
 
-                var mgr = new Microsoft.Web.Administration.ServerManager();
+                using var mgr = new Microsoft.Web.Administration.ServerManager();
                 var site = HostingEnvironment.SiteName;
                 var webApp = mgr.Sites[site];
                 if (webApp != null)
@@ -221,14 +221,15 @@ namespace Garbenia.EAC.MobileCredential.Controllers
 
                 if (!string.IsNullOrEmpty(httpMethod))
                 {
-                    var url = string.Empty;
+                    var url = method.Name;
                     try
                     {
-                        // Without ActionName the url stays empty, which gives the template "/{id}"
-                        // with no controller prefix.
+                        // Without ActionName the method name is the path; either way the controller
+                        // name comes first, as in GenerateRoutes.
                         url = ((System.Web.Mvc.ActionNameAttribute)attributes.First(t => t is System.Web.Mvc.ActionNameAttribute)).Name;
                     }
                     catch { }
+                    url = typeName + "/" + url;
                     var methodPath = string.Empty;
                     var verb = string.Empty;
                     if (!url.ToLower().Contains("{id}"))
@@ -241,7 +242,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
                     }
                     verb = httpMethod;
                     //string name, string url, object defaults, object constraints
-                    routeItems.Add(new RouteItem(method.Name
+                    routeItems.Add(new RouteItem(verb + typeName + method.Name
                         , methodPath
                         , new { controller = typeName, action = method.Name, id = UrlParameter.Optional }
                         , new { HttpMethods = new HttpMethodConstraint(verb) }
