@@ -211,8 +211,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
 
             Logfile.DebugFormat("GetDoorStatus{0}", strUri);
 
-            // After credential validation, this only rejects a DoorId of zero or below. A null
-            // DoorId passes, because a comparison with null is false.
+            // After credential validation, this rejects a missing DoorId or one of zero or below.
             Garbenia.EAC.AspNetJson.AspNetJson isValidDoorRequest = ValidateDoorRequest(form);
             if (isValidDoorRequest != null)
             {
@@ -366,8 +365,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
                 return isValidDoorRequest;
             }
 
-            // A null DoorId cannot reach this call, because ValidateDoorRequest does not reject
-            // null and DoorId becomes 0 here.
+            // A null DoorId cannot reach this call, because ValidateDoorRequest rejects it.
             DoorLocactionContract dlContract = GetDoorLocationByDoorId(form.DoorId);
             return new AspNetJson.AspNetJson(dlContract);
         }
@@ -510,7 +508,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
                                                        ErrorList = "No Credential supplied"
                                                    });
 
-            if (form.DoorId <= 0)
+            if (!form.DoorId.HasValue || form.DoorId <= 0)
                 retVal = new AspNetJson.AspNetJson(new ExtJsContainer<string>
                 {
                     Success = true,
