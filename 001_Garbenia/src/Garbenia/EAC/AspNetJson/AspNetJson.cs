@@ -44,9 +44,9 @@ namespace Garbenia.EAC.AspNetJson
                     throw new ArgumentException("Data value cannot be null");
                 }
 
-                // A value whose ToString() already looks like a JSON object is passed through
-                // unchanged and is not serialized again.
-                if (AlreadyJson(_data.ToString()))
+                // A string that already looks like a JSON object is passed through unchanged and
+                // is not serialized again; any other value is serialized.
+                if (_data is string && AlreadyJson(_data.ToString()))
                 {
                     result = _data.ToString();
                 }
@@ -58,9 +58,8 @@ namespace Garbenia.EAC.AspNetJson
             catch (Exception ex)
             {
                 // Any failure, including null data, becomes a one-property JSON object keyed by
-                // the exception type name. The message is not escaped, so quotes inside it reach
-                // the output as they are.
-                result = string.Format("{{ \"{0}\":\"{1}\" }}", ex.GetType(), ex.Message);
+                // the exception type name, with the message as an escaped JSON string.
+                result = string.Format("{{ \"{0}\":{1} }}", ex.GetType(), Newtonsoft.Json.JsonConvert.ToString(ex.Message));
             }
             return result;
         }
@@ -72,7 +71,7 @@ namespace Garbenia.EAC.AspNetJson
                 // Only the first and last characters are checked, so "{abc}" counts as JSON. A
                 // JSON array string does not count and gets serialized.
                 if (data.StartsWith("{") && data.EndsWith("}") ||
-                    data.StartsWith("\"{") && data.EndsWith("\"}"))
+                    data.StartsWith("\"{") && data.EndsWith("}\""))
                     return true;
             }
 
