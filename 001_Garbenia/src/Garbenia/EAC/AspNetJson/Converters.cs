@@ -18,6 +18,11 @@ namespace Garbenia.EAC.AspNetJson
             NameValueCollection qsData = System.Web.HttpUtility.ParseQueryString(data);
             foreach (string key in qsData.AllKeys)
             {
+                // ParseQueryString files values without a name under a null key; those are
+                // dropped.
+                if (string.IsNullOrEmpty(key))
+                    continue;
+
                 // A dotted key such as "a.b.c" becomes nested dictionaries: result["a"]["b"]["c"]
                 // = value.
                 if (key.Split('.').Length > 1)
@@ -49,12 +54,14 @@ namespace Garbenia.EAC.AspNetJson
                 try 
                 {
                     // If the first segment already exists, its dictionary is reused. If it holds a
-                    // plain string instead, the cast gives null and the recursive Add then fails.
+                    // plain string instead, that first value wins and the dotted key is ignored.
                     dict.Add(subtokens[0], tmpDict);
                 } 
                 catch 
                 {
                     tmpDict = dict[subtokens[0]] as Dictionary<object, object>;
+                    if (tmpDict == null)
+                        return;
                 }
                     
                 string tmpSubString = string.Empty;
@@ -187,12 +194,12 @@ namespace Garbenia.EAC.AspNetJson
                 else if (jr.TokenType == JsonToken.StartArray) 
                 {
                     // Arrays become one comma-joined parameter: {"ids":[1,2]} gives "ids=1,2".
-                    // Values are not URL-encoded.
-                    result = string.Format("{0}&{1}=", result, tokenName);
+                    // Names and values are URL-encoded.
+                    result = string.Format("{0}&{1}=", result, HttpUtility.UrlEncode(tokenName));
                     jr.Read();
                     while (jr.TokenType != JsonToken.EndArray) 
                     {
-                        result = string.Format("{0}{1},", result, jr.Value);
+                        result = string.Format("{0}{1},", result, HttpUtility.UrlEncode(Convert.ToString(jr.Value)));
                         jr.Read();
                     }
                     result = result.TrimEnd(',');
@@ -209,7 +216,7 @@ namespace Garbenia.EAC.AspNetJson
                     else 
                     {
                         if (jr.TokenType != JsonToken.EndObject)
-                            result = string.Format("{0}&{1}={2}", result, tokenName, jr.Value);                        
+                            result = string.Format("{0}&{1}={2}", result, HttpUtility.UrlEncode(tokenName), HttpUtility.UrlEncode(Convert.ToString(jr.Value)));                        
                     }
                     
                 }            
@@ -234,11 +241,11 @@ namespace Garbenia.EAC.AspNetJson
                 } 
                 else if (reader.TokenType == JsonToken.StartArray) 
                 {
-                    result = string.Format("{0}&{1}.{2}=", result, tokenName, lastTokenName);
+                    result = string.Format("{0}&{1}.{2}=", result, HttpUtility.UrlEncode(tokenName), HttpUtility.UrlEncode(lastTokenName));
                     reader.Read();
                     while (reader.TokenType != JsonToken.EndArray) 
                     {
-                        result = string.Format("{0}{1},", result, reader.Value);
+                        result = string.Format("{0}{1},", result, HttpUtility.UrlEncode(Convert.ToString(reader.Value)));
                         reader.Read();
                     }
                     result = result.TrimEnd(',');
@@ -265,7 +272,7 @@ namespace Garbenia.EAC.AspNetJson
                         if (reader.TokenType == JsonToken.EndObject)
                             return result;
                         else
-                            result = string.Format("{0}&{1}.{2}={3}", result, tokenName, lastTokenName, reader.Value);
+                            result = string.Format("{0}&{1}.{2}={3}", result, HttpUtility.UrlEncode(tokenName), HttpUtility.UrlEncode(lastTokenName), HttpUtility.UrlEncode(Convert.ToString(reader.Value)));
                     }
                 }
             }
@@ -283,8 +290,8 @@ namespace Garbenia.EAC.AspNetJson
             // step back by one with i--.
             for (int i = 0; i < args.Length; i += 2)
             {
-                // The length check is always true here. A "-name" given as the last argument reads
-                // past the end of the array.
+                // The length check is always true here. A "-name" given as the last argument gets
+                // an empty value.
                 if (args[i].StartsWith("-") && args.Length > i)
                 {
                     if (args[i].Contains("="))
@@ -302,10 +309,12 @@ namespace Garbenia.EAC.AspNetJson
                     }
                     else
                     {
-                        result.Add(args[i].TrimStart('-'), args[i + 1].TrimStart('='));
+                        result.Add(args[i].TrimStart('-'), args.Length > i + 1 ? args[i + 1].TrimStart('=') : string.Empty);
                     }
                 }
-                else if (args[i].StartsWith("/") && !string.IsNullOrEmpty(args[i + 1]))
+                // A "/name" needs a following value that is not empty; the last argument is a
+                // switch only in its "/name=value" form.
+                else if (args[i].StartsWith("/") && (args.Length > i + 1 ? !string.IsNullOrEmpty(args[i + 1]) : args[i].Contains("=")))
                 {
                     if (args[i].Contains("="))
                     {
