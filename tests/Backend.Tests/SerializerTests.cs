@@ -82,6 +82,11 @@ namespace Backend.Tests
             Assert.Equal("reader", back.Child.Name);
             _item.Child.Child = new Item { Name = "sensor" };
             Assert.Equal("sensor", _serializer.Deserialize<Item>(_serializer.Serialize(_item, SerializeFormat.RequestQuery), SerializeFormat.RequestQuery).Child.Child.Name);
+            var text = new Item { Name = "R&D = 100%", Tags = new List<string> { "a&b" } };
+            var textBack = _serializer.Deserialize<Item>(_serializer.Serialize(text, SerializeFormat.RequestQuery), SerializeFormat.RequestQuery);
+            Assert.Equal("R&D = 100%", textBack.Name);
+            Assert.Equal(new List<string> { "a&b" }, textBack.Tags);
+            Assert.Equal("door", _serializer.Deserialize<Item>("Name=door&flag", SerializeFormat.RequestQuery).Name);
 
             Assert.Equal("x.a=1&x.b=2", _serializer.BindRequestQuery("a=1&b=2", "x"));
         }
@@ -93,6 +98,8 @@ namespace Backend.Tests
             Assert.Equal("fast", options.Mode);
             Assert.Equal(new List<string> { "4" }, options.Ids);
             Assert.Equal(new List<string> { "loose" }, options.Options2);
+            Assert.Equal(new List<string> { "4" }, _serializer.DeserializeCommandLine<Options>(new[] { "-Mode", "fast", "/Ids=4" }, "Options2").Ids);
+            Assert.Equal("", _serializer.DeserializeCommandLine<Options>(new[] { "/Ids=4", "loose", "-Mode" }, "Options2").Mode);
         }
 
         [Fact]
@@ -130,6 +137,7 @@ namespace Backend.Tests
             Assert.Equal("{\"Result\":true,\"Response\":\"OK\",\"Errors\":[]}", new AspNetJson(new OKResponse()).ToString());
             Assert.Equal("{\"a\":1}", (string)new AspNetJson("{\"a\":1}"));
             Assert.Equal("{ \"System.ArgumentException\":\"Data value cannot be null\" }", new AspNetJson(null).ToString());
+            Assert.Equal("{\"Door\":1}", new AspNetJson(new { Door = 1 }).ToString());
         }
 
         [Fact]
@@ -145,7 +153,22 @@ namespace Backend.Tests
             {
                 Assert.Equal(3, loaded["doors"]);
             }
+
+            string repeated = "<?xml version=\"1.0\" encoding=\"utf-8\"?><Items><item><key><string>doors</string></key><value><int>3</int></value></item>"
+                + "<item><key><string>doors</string></key><value><int>4</int></value></item></Items>";
+            File.WriteAllText(file, repeated);
+            Assert.Throws<ArgumentException>(() => new global::WebSerializer.SerializableDictionary<string, int>(file));
+            Assert.Equal(repeated, File.ReadAllText(file));
             File.Delete(file);
+
+            var objects = new global::WebSerializer.SerializableDictionary<string, object>(file);
+            objects.Add("door", new Item());
+            Assert.Throws<InvalidOperationException>(() => objects.Save());
+            objects.Remove("door");
+            objects.Dispose();
+            File.Delete(file);
+
+            Assert.Throws<DirectoryNotFoundException>(() => new global::WebSerializer.SerializableDictionary<string, int>(Path.Combine(file, "doors.xml")));
         }
     }
 }

@@ -34,7 +34,8 @@ namespace WebSerializer
                 sreader = new System.IO.StreamReader(_file);
                 reader = XmlReader.Create(sreader);
                 // Any failure here, including a missing file or malformed XML, falls into the
-                // catch and the current contents are written back to the file.
+                // catch. A missing file is made from the current contents; a file that is there
+                // but cannot be read is left as it is and the failure is thrown.
                 ReadXml(reader);
                 reader.Close();
                 sreader.Close();
@@ -42,12 +43,12 @@ namespace WebSerializer
                 if (reader != null)
                     reader.Close();
 
-                // Entries added before a read failed stay in the dictionary, and Save() then
-                // writes them over the file.
                 if (sreader != null)
                     sreader.Close();
 
                 //File isn't there?
+                if (System.IO.File.Exists(_file))
+                    throw;
                 Save();
             }
             
@@ -83,14 +84,15 @@ namespace WebSerializer
                         swriter.Close();
                     }
 
-                    // The inner try stops a failure while closing from escaping Save(), so Save()
-                    // never throws from here.
+                    // The inner try stops a failure while closing from hiding the first failure,
+                    // which Save() then throws again.
                     if(writer != null)
                     {
                         writer.Close();                        
                     }
                 }               
                 catch {}
+                throw;
             }
         }
 
@@ -187,9 +189,10 @@ namespace WebSerializer
             }
             catch (Exception ex)
             {
-                // Write errors are only printed, so the caller never learns that the output was
-                // cut short.
+                // Write errors are printed and thrown again, so the caller learns that the output
+                // was cut short.
                 Console.WriteLine(ex.Message);
+                throw;
             }
         }
 
