@@ -42,8 +42,8 @@ namespace IntellimAccess.Api
 	}
 
 	/// <summary>
-	/// Cache of sign-in state keyed by username, or by token when SSO is used. Writes take the
-	/// lock, but the indexer reads without it.
+	/// Cache of sign-in state keyed by username, or by token when SSO is used. Reads and writes
+	/// take the lock.
 	/// </summary>
 	public class CredentialCache
 	{
@@ -110,9 +110,10 @@ namespace IntellimAccess.Api
 					{
 						Logger.Debug("Adding credential for username " + username);
 					}
-					// Add throws on a duplicate key. Two threads that both found no entry can race
-					// to this line.
-					Credentials.Add(cred.Username, cred);
+					// Two threads that both found no entry can race to this line; the first entry
+					// added stays.
+					if (!Credentials.ContainsKey(cred.Username))
+						Credentials.Add(cred.Username, cred);
 				}
 			}
 			else
@@ -154,11 +155,14 @@ namespace IntellimAccess.Api
 		{
 			get
 			{
-				if (Credentials.ContainsKey(key))
+				lock (CredentialsLock)
 				{
-					return Credentials[key];
+					if (Credentials.ContainsKey(key))
+					{
+						return Credentials[key];
+					}
+					return null;
 				}
-				return null;
 			}
 		}
 
@@ -166,7 +170,9 @@ namespace IntellimAccess.Api
 		{
 			lock (CredentialsLock)
 			{
-				Credentials.Remove(credential.Username);
+				// Only this entry: one added since under the same username stays.
+				if (Credentials.TryGetValue(credential.Username, out Credential current) && current == credential)
+					Credentials.Remove(credential.Username);
 			}
 		}
 
