@@ -242,8 +242,8 @@ namespace IntellimAccess.Api
         }
         
         /// <summary>
-        /// Returns every member, not just one page. The call recurses with start + 100 until the
-        /// last page is reached.
+        /// Returns every member, not just one page. The call recurses with start moved past the
+        /// page it got until the last page is reached. A failure on any page is thrown.
         /// </summary>
         public List<PersonSummaryItem> GetPeopleInGroup(IntellimAccessCredentials creds, GroupModel group, int start = 0, int limit = 100) {
             Log.Notes(MethodBase.GetCurrentMethod().Name + "()");
@@ -257,8 +257,8 @@ namespace IntellimAccess.Api
                 AddArgument(ref args, "id", group.Id, false);
                 AddArgument(ref args, "externalId", group.ExternalId, false);
                 AddArgument(ref args, "start", start, false);
-                // The recursion always steps start by 100 whatever limit is. With limit below 100
-                // every page is short, so only the first page is returned.
+                // The recursion steps start by the number of people each page returned, so any
+                // limit, or a server that returns fewer, still reaches every member.
                 AddArgument(ref args, "limit", limit, false);  // The maximum limit is hardcoded to 100
                 SetCredentials(creds);
 
@@ -266,15 +266,15 @@ namespace IntellimAccess.Api
                 Credential cred = CredentialCache[creds];
                 string response = Post(uri, args, cred.Username, cred.Password, cred.Cookies, cred.Token);
 
-                // Any failure in here, including one from a later page's recursive call, returns
-                // an empty list instead of the pages already fetched.
+                // Any failure in here, including one from a later page's recursive call or a reply
+                // with no data, is thrown, so pages already fetched are never passed off as all.
                 try {
                     var res = Serializer.Deserialize<ExtJsContainer<ExtJsCollection<PersonSummaryItem>>>(response);
 
                     // We keep calling till we get all records
                     if (res?.Data != null && res.Data.Count > 0) {
-                        if (res.Data.Count > 100 && res.Data.Items.Count >= 100) {
-                            List<PersonSummaryItem> list = GetPeopleInGroup(creds, group, start + 100, limit);
+                        if (res.Data.Count > start + res.Data.Items.Count && res.Data.Items.Count > 0) {
+                            List<PersonSummaryItem> list = GetPeopleInGroup(creds, group, start + res.Data.Items.Count, limit);
                             res.Data.Items.AddRange(list);
                         }
                     }
@@ -284,10 +284,10 @@ namespace IntellimAccess.Api
                     return res.Data.Items;
                 }
                 catch (Exception ex) {
-                    Log.Verbose("Trapped error in " + MethodBase.GetCurrentMethod().Name + "(), we are not considering this an exception to worry about", ex);
+                    Log.Verbose("Trapped error in " + MethodBase.GetCurrentMethod().Name + "()", ex);
                     LogTiming(startTime);
 
-                    return new List<PersonSummaryItem>();
+                    throw;
                 }
             }
             catch (Exception error) {
@@ -324,8 +324,8 @@ namespace IntellimAccess.Api
                     var res = Serializer.Deserialize<ExtJsContainer<ExtJsCollection<PersonSummaryItem>>>(response);
 
                     // We keep calling till we get all records
-                    if (res.Data.Count > 100 && res.Data.Items.Count >= 100) {
-                        List<PersonSummaryItem> list = GetPeopleNotInGroup(creds, group, start + 100, limit);
+                    if (res.Data.Count > start + res.Data.Items.Count && res.Data.Items.Count > 0) {
+                        List<PersonSummaryItem> list = GetPeopleNotInGroup(creds, group, start + res.Data.Items.Count, limit);
                         res.Data.Items.AddRange(list);
                     }
 
@@ -334,10 +334,10 @@ namespace IntellimAccess.Api
                     return res.Data.Items;
                 }
                 catch (Exception ex) {
-                    Log.Notes("Trapped error in " + MethodBase.GetCurrentMethod().Name + "(), we are not considering this an exception to worry about", ex);
+                    Log.Notes("Trapped error in " + MethodBase.GetCurrentMethod().Name + "()", ex);
                     LogTiming(startTime);
 
-                    return new List<PersonSummaryItem>();
+                    throw;
                 }
             }
             catch (Exception error) {
