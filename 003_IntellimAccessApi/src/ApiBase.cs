@@ -122,14 +122,14 @@ namespace IntellimAccess.Api
 
         /// <summary>
         /// Reads the ExtJs envelope as a container holding a collection. If the serializer returns
-        /// null the list comes back empty, but a container whose Data is null would throw.
+        /// null, or a container with no Data or Items, the list comes back empty.
         /// </summary>
         protected List<T> DeserializeExtjs<T>(string json)
         {
             var items = new List<T>();
 
             var extJsItem = Serializer.Deserialize<ExtJsContainer<ExtJsCollection<T>>>(json, SerializeFormat.Json, true);
-            if (extJsItem != null)
+            if (extJsItem?.Data?.Items != null)
             {
                 items.AddRange(extJsItem.Data.Items);
             }
@@ -447,14 +447,14 @@ namespace IntellimAccess.Api
         }
 
         /// <summary>
-        /// DateTime.MinValue stands for no value. The value is written with the current culture's
-        /// ToString format.
+        /// DateTime.MinValue stands for no value. The value is written in the invariant culture's
+        /// format, whatever the current culture.
         /// </summary>
         protected void AddArgument(ref string argument, string name, DateTime value, bool addBlank = false)
         {
             if (value > DateTime.MinValue)
             {
-                AddArgument(ref argument, name, value.ToString(), addBlank);
+                AddArgument(ref argument, name, value.ToString(System.Globalization.CultureInfo.InvariantCulture), addBlank);
                 return;
             }
             if (addBlank)
