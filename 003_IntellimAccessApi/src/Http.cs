@@ -92,6 +92,7 @@ namespace IntellimAccess.Api
                 }
                 
                 _logger.ErrorFormat("WebException: {0}, InnerException: {1}", NormalizeLineBreaks(webEx.Message), webEx.InnerException != null ? NormalizeLineBreaks(webEx.InnerException.Message) : "None");
+                webEx.Response?.Close();
             }
             return rtnData;
         }
@@ -305,9 +306,8 @@ namespace IntellimAccess.Api
                     else
                     {
                         rtnData = new StreamReader(stream).ReadToEnd();
-                        // Text responses are re-encoded with the system default code page, so
-                        // outBytes can differ from the bytes received.
-                        responsBytes = System.Text.Encoding.Default.GetBytes(rtnData);
+                        // Text responses are read and re-encoded as UTF-8.
+                        responsBytes = System.Text.Encoding.UTF8.GetBytes(rtnData);
                     }
                 }
             }
@@ -323,6 +323,7 @@ namespace IntellimAccess.Api
                 }
 
                 _logger.ErrorFormat("WebException: {0}, InnerException: {1}", NormalizeLineBreaks(webEx.Message), webEx.InnerException != null ? NormalizeLineBreaks(webEx.InnerException.Message) : "None");
+                webEx.Response?.Close();
             }
 
             outBytes = responsBytes;
@@ -364,7 +365,7 @@ namespace IntellimAccess.Api
         {
             long length = 0;
             // The boundary is 27 dashes followed by the current tick count in hex. Each delimiter
-            // written is CRLF, "--", the boundary, then CRLF.
+            // written is CRLF, "--", the boundary, then CRLF; the closing one ends in "--" CRLF.
             string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
 
             HttpWebRequest webRequest = WebRequest.Create(url) as HttpWebRequest;
@@ -408,9 +409,6 @@ namespace IntellimAccess.Api
 
             fileStream.Close();
 
-            memStream.Write(boundarybytes, 0, boundarybytes.Length);
-            length += boundarybytes.Length;
-
             // keepAspect is sent as "on" or "off", the way an HTML checkbox posts.
             headerTemplate = "Content-Disposition: form-data; name=\"keepAspect\"\r\n\r\n" + (keepAspect ? "on" : "off") + "\r\n";
             headerbytes = Encoding.UTF8.GetBytes(headerTemplate);
@@ -423,8 +421,9 @@ namespace IntellimAccess.Api
             headerbytes = Encoding.UTF8.GetBytes(headerTemplate);
             memStream.Write(headerbytes, 0, headerbytes.Length);
             length += headerbytes.Length;
-            memStream.Write(boundarybytes, 0, boundarybytes.Length);
-            length += boundarybytes.Length;
+            byte[] closingbytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+            memStream.Write(closingbytes, 0, closingbytes.Length);
+            length += closingbytes.Length;
 
             webRequest.ContentLength = length;
             WebResponse webResponse;

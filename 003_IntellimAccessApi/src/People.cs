@@ -543,10 +543,10 @@ namespace IntellimAccess.Api
                     return false;
                 }
 
-                var image = System.Drawing.Image.FromFile(imageFile);
+                using var image = System.Drawing.Image.FromFile(imageFile);
                 // The photo is scaled to 360 by 480, keeping its proportions only when keepAspect
                 // is set.
-                var resizedImage = ImageUtilities.ResizeImage(image, 360, 480, keepAspect);
+                using var resizedImage = ImageUtilities.ResizeImage(image, 360, 480, keepAspect);
                 if (resizedImage == null)
                     throw new ArgumentNullException("ImageUtilities.ResizeImage() returned null");
 
