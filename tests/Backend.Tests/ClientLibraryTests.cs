@@ -150,6 +150,10 @@ namespace Backend.Tests
             cache.AddOrUpdate(new IntellimAccessCredentials("u", "p2"), false);
             Assert.NotSame(first, cache["u"]);
             Assert.Equal("p2", cache["u"].Password);
+
+            // First sign-ins of one user on several threads at once.
+            System.Threading.Tasks.Parallel.For(0, 4000, i => cache.AddOrUpdate(new IntellimAccessCredentials("user" + i / 8, "p"), false));
+            Assert.NotNull(cache["user499"]);
         }
 
         [Fact]
@@ -345,10 +349,13 @@ namespace Backend.Tests
             _api.Groups.UpdateGroup(_admin, byName);
             Assert.Equal(new[] { first, second }, _api.Groups.GetPeopleInGroup(_admin, new GroupModel { Name = name }).Select(p => p.Id).OrderBy(i => i));
             Assert.DoesNotContain(_api.Groups.GetPeopleNotInGroup(_admin, new GroupModel { Name = name }), p => p.Id == first);
+            Assert.Equal(2, _api.Groups.GetPeopleInGroup(_admin, new GroupModel { Name = name }, 0, 1).Count);
+            Assert.Equal(_api.Groups.GetPeopleNotInGroup(_admin, new GroupModel { Name = name }).Count, _api.Groups.GetPeopleNotInGroup(_admin, new GroupModel { Name = name }, 0, 1).Count);
             Assert.Contains(name, _api.Groups.GetGroupNames(_admin, new GroupQueryString()));
 
             _api.Groups.DeleteGroup(_admin, new GroupModel { Name = name });
             Assert.Null(_api.Groups.GetGroupDetails(_admin, new GroupModel { Name = name }));
+            Assert.ThrowsAny<Exception>(() => _api.Groups.GetPeopleInGroup(_admin, new GroupModel { Name = name }));
         }
 
         [Fact]
@@ -360,6 +367,21 @@ namespace Backend.Tests
             Assert.Empty(JObject.Parse(_api.Events.GetEventsSummarySinceId(_admin, eventId - 1, 200, 10))["data"]["items"]);
             Assert.Equal(eventId, (int)JObject.Parse(_api.Events.GetEventsSinceId(_admin, eventId - 1, 10))["data"]["items"].Single()["id"]);
             Assert.Equal(eventId, (int)JObject.Parse(_api.Events.GetEvents(_admin, eventId - 1, DateTime.UtcNow.AddMinutes(-1), 10))["data"]["items"].Single()["id"]);
+
+            // Dates go out in one format whatever the caller's culture.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            string dated;
+            try
+            {
+                dated = _api.Events.CreateEvent(new NewEventFormData { Category = "Intrusion", DoorId = 2, CreatedUTC = new DateTime(2026, 1, 13, 8, 0, 0, DateTimeKind.Utc) }, _admin);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+            int datedId = (int)JObject.Parse(dated)["data"]["eventId"];
+            Assert.Equal(new DateTime(2026, 1, 13), ((DateTime)JObject.Parse(_api.Events.GetEventsSinceId(_admin, datedId - 1, 1))["data"]["items"].Single()["createdUTC"]).Date);
             Assert.Contains(eventId, JObject.Parse(_api.Events.GetEventHistory(new EventHistoryFormData { MinAlarmValue = 128, DoorIds = new List<int> { 2 } }, _admin))["data"]["items"].Select(e => (int)e["id"]));
             Assert.Contains("Door Forced Open", _api.Events.GetReasons(_admin));
             Assert.Contains("\"High\"", _api.Events.GetAlarmLevels(_admin));
