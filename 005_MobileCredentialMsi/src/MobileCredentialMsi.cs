@@ -269,6 +269,7 @@ namespace MobileCredentialMsi
         public static ActionResult RequireSSL(Session session)
         {
             string enablessl = session["CA_ENABLESSL"];
+            string webSiteName = session["CA_WEBSITENAME"];
             string webAppName = session["CA_WEBAPPNAME"];
 
             try
@@ -281,7 +282,7 @@ namespace MobileCredentialMsi
                 // The location path has the form site/app, for example "Default Web
                 // Site/MobileCredential". It is written as a location element in
                 // applicationHost.config.
-                var accessSection = config.GetSection("system.webServer/security/access", "Default Web Site/" + webAppName);
+                var accessSection = config.GetSection("system.webServer/security/access", webSiteName + "/" + webAppName);
                 // Ssl requires HTTPS. SslNegotiateCert accepts client certificates without
                 // requiring HTTPS.
                 accessSection["sslFlags"] = enable ? "Ssl" : "SslNegotiateCert";
@@ -383,8 +384,8 @@ namespace MobileCredentialMsi
                     {
                         session.Log("Installing or selecting certificate for website {0}:{1} in store {2}", webSiteName, webSitePort, storeName.ToString());
 
-                        // CreateCertificate returns null when selfssl7 throws. GetCertHash on null
-                        // then throws, which ends up in the catch below and is only logged.
+                        // CreateCertificate returns null when selfssl7 throws or adds no
+                        // certificate. GetCertHash on null then throws into the catch below.
                         certificate = CreateCertificate(session["CA_INSTALLDIR"], webSiteName, webSitePort, storeName, Path.Combine(Path.GetTempPath(), "GarbeniaMobileCredential.log"));
 
                         session.Log("Certificate created successfully, adding https bindings");
@@ -401,9 +402,9 @@ namespace MobileCredentialMsi
                     }
                     catch (Exception sx)
                     {
-                        // No certificate error ever fails the action. Execution continues and
-                        // still sets sslFlags to Ssl, whether or not a binding was added.
-                        session.Log("Error installing certificate, though I'm going to return success anyway: {0}", sx.Message);
+                        // With no https binding, SSL is not required and the action fails.
+                        session.Log("Error installing certificate: {0}", sx.Message);
+                        return ActionResult.Failure;
                     }
                 }
 
@@ -417,8 +418,8 @@ namespace MobileCredentialMsi
                 catch (Exception wx)
                 {
                     session.Log("Error configuring the web application for https-only {0}: {1}", webAppName, wx.Message);
-                    // This is the only Failure result on the enable path. Every other error in
-                    // this method is logged or swallowed.
+                    // Besides a certificate error, this is the only Failure result on the enable
+                    // path. Every other error in this method is logged or swallowed.
                     return ActionResult.Failure;
                 }
 
@@ -479,11 +480,12 @@ namespace MobileCredentialMsi
 
         /// <summary>
         /// Runs selfssl7.exe from the install folder. The site name is quoted so a name with spaces
-        /// stays one argument. Only an exception from the launch returns null, and otherwise the
-        /// store is searched after the log is closed.
+        /// stays one argument. An exception from the launch returns null, and otherwise the store
+        /// is searched, after the log is closed, for the certificate selfssl7 added.
         /// </summary>
         private static X509Certificate2 CreateCertificate(string installDir, string defaultWebSite, string port, StoreName store, string _logfile)
         {
+            var existing = new HashSet<string>(Certificates(StoreLocation.LocalMachine, store).Select(c => c.Thumbprint));
             using (CustomAction ca = new CustomAction(_logfile))
             {
                 try
@@ -500,19 +502,21 @@ namespace MobileCredentialMsi
                 }
             }
 
-            return FindFirstCertificate(store);
+            return FindFirstCertificate(store, existing);
         }
 
         /// <summary>
-        /// Returns the first certificate the LocalMachine store enumerates, or null when the store
-        /// is empty. Nothing ties it to the certificate selfssl7 just made.
+        /// Returns the first certificate the LocalMachine store enumerates whose thumbprint is not
+        /// among existing, the ones it held before, or null when there is none.
         /// </summary>
-        private static X509Certificate2 FindFirstCertificate(StoreName store)
+        private static X509Certificate2 FindFirstCertificate(StoreName store, HashSet<string> existing)
         {
             X509Certificate2 found = null;
 
             foreach (var c in Certificates(StoreLocation.LocalMachine, store))
             {
+                if (existing.Contains(c.Thumbprint))
+                    continue;
                 found = c;
                 // Breaking out of the foreach disposes the iterator, which runs the finally in
                 // Certificates and closes the store.
@@ -682,7 +686,7 @@ namespace MobileCredentialMsi
                             // IndexOutOfRangeException. The catch below only logs that, and DISM
                             // still runs against whatever IA_IIS.txt holds.
                             int index = Array.IndexOf(strArray, "\t\t\t\tprocessorArchitecture=");
-                            // Example: when IntPtr.Size is 8 the line becomes
+                            // Example: on 64-bit Windows the line becomes
                             // processorArchitecture="amd64", otherwise "x86".
                             strArray[index] = string.Format("\t\t\t\tprocessorArchitecture=\"{0}\"", new object[]
 						{
@@ -807,14 +811,13 @@ namespace MobileCredentialMsi
         }
 
         /// <summary>
-        /// This is true only when the current process is 64-bit, because IntPtr.Size is 8 just in a
-        /// 64-bit process. A 32-bit installer process reports false on any Windows.
+        /// True on 64-bit Windows, also when the installer process itself is 32-bit.
         /// </summary>
         private static bool Is64BitOS
         {
             get
             {
-                return IntPtr.Size == 8;
+                return Environment.Is64BitOperatingSystem;
             }
         }
 
@@ -853,7 +856,7 @@ namespace MobileCredentialMsi
         /// </summary>
         private static string[] _Win7Iis = new string[]
 		{
-			"<?xml version=\"1.0\" ?> \",",
+			"<?xml version=\"1.0\" ?> ",
 			"<unattend xmlns=\"urn:schemas-microsoft-com:unattend\" ",
 			"\txmlns:wcm=\"http://schemas.microsoft.com/WMIConfig/2002/State\">",
 			"\t<servicing> ",
@@ -923,7 +926,7 @@ namespace MobileCredentialMsi
         /// </summary>
         private static string[] _Win8Iis = new string[]
 		{
-			"<?xml version=\"1.0\" ?> \",",
+			"<?xml version=\"1.0\" ?> ",
 			"<unattend xmlns=\"urn:schemas-microsoft-com:unattend\" ",
 			"\txmlns:wcm=\"http://schemas.microsoft.com/WMIConfig/2002/State\">",
 			"\t<servicing> ",
@@ -998,7 +1001,7 @@ namespace MobileCredentialMsi
         /// </summary>
         private static string[] _Server2008Iis = new string[]
 		{
-			"<?xml version=\"1.0\" ?> \",",
+			"<?xml version=\"1.0\" ?> ",
 			"<unattend xmlns=\"urn:schemas-microsoft-com:unattend\" ",
 			"\txmlns:wcm=\"http://schemas.microsoft.com/WMIConfig/2002/State\">",
 			"\t<servicing> ",
