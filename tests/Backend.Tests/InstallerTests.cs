@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Web.Administration;
@@ -103,11 +104,37 @@ namespace Backend.Tests
             Assert.Matches("^[0-9A-F]{40}$", (string)https.Attribute("certificateHash"));
             Assert.Equal("Ssl", AccessFlags("Default Web Site/MobileCredential"));
 
+            // With certificates already in the store, each run binds the one its selfssl7 added.
+            for (int run = 0; run < 3; run++)
+            {
+                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadOnly);
+                var before = store.Certificates.Cast<X509Certificate2>().Select(c => c.Thumbprint).ToList();
+                store.Close();
+                Actions.DeleteWebsite(_session);
+                Actions.CreateWebsite(_session);
+                Assert.Equal(ActionResult.Success, Actions.EnableSSL(_session));
+                var hash = (string)XDocument.Load(_iisConfig).Descendants("binding").Single(b => (string)b.Attribute("protocol") == "https").Attribute("certificateHash");
+                Assert.DoesNotContain(hash, before);
+            }
+
+            _session["CA_WEBSITENAME"] = "Doors";
+            Assert.Equal(ActionResult.Success, Actions.RequireSSL(_session));
+            Assert.Equal("Ssl", AccessFlags("Doors/MobileCredential"));
+            _session["CA_WEBSITENAME"] = "Default Web Site";
+
             _session["CA_ENABLESSL"] = "false";
             Assert.Equal(ActionResult.Success, Actions.RequireSSL(_session));
             Assert.Equal("SslNegotiateCert", AccessFlags("Default Web Site/MobileCredential"));
             _session["CA_ENABLESSL"] = "yes";
             Assert.Equal(ActionResult.Failure, Actions.RequireSSL(_session));
+            Assert.Equal("SslNegotiateCert", AccessFlags("Default Web Site/MobileCredential"));
+
+            // No certificate made: no binding, and SSL is not required.
+            Actions.DeleteWebsite(_session);
+            Actions.CreateWebsite(_session);
+            _session["CA_INSTALLDIR"] = Path.GetTempPath();
+            Assert.Equal(ActionResult.Failure, Actions.EnableSSL(_session));
             Assert.Equal("SslNegotiateCert", AccessFlags("Default Web Site/MobileCredential"));
         }
 
