@@ -70,9 +70,11 @@ namespace Garbenia.EAC.WebSerializer
                 }
                 catch
                 {
-                    // If the existing entry is a plain value and not a dictionary, subDict becomes
-                    // null and the recursive call fails.
+                    // If the existing entry is a plain value and not a dictionary, that first value
+                    // wins and the dotted key is ignored.
                     subDict = dict[split[0]] as Dictionary<object, object>;
+                    if (subDict == null)
+                        return;
                 }
 
                 var joinedString = string.Empty;
@@ -238,15 +240,15 @@ namespace Garbenia.EAC.WebSerializer
 
                 if (reader.TokenType == JsonToken.StartArray)
                 {
-                    // Array items are written without URL encoding, so a comma inside an item
-                    // cannot be told apart from the separator.
-                    v += string.Format("&{0}=", valueName);
+                    // Names and array items are URL-encoded; a comma inside an item still reads back
+                    // as a separator.
+                    v += string.Format("&{0}=", HttpUtility.UrlEncode(valueName));
 
                     reader.Read();
 
                     while (reader.TokenType != JsonToken.EndArray)
                     {
-                        v += string.Format("{0},", reader.Value);
+                        v += string.Format("{0},", HttpUtility.UrlEncode(reader.Value?.ToString()));
 
                         reader.Read();
                     }
@@ -272,7 +274,7 @@ namespace Garbenia.EAC.WebSerializer
 
                 var value = HttpUtility.UrlEncode(reader.Value?.ToString());
 
-                v += string.Format("&{0}={1}", valueName, value);
+                v += string.Format("&{0}={1}", HttpUtility.UrlEncode(valueName), value);
             }
 
             return v.TrimStart('&');
@@ -300,13 +302,13 @@ namespace Garbenia.EAC.WebSerializer
 
                 if (reader.TokenType == JsonToken.StartArray)
                 {
-                    result += string.Format("&{0}.{1}=", tokenName, valueName);
+                    result += string.Format("&{0}.{1}=", HttpUtility.UrlEncode(tokenName), HttpUtility.UrlEncode(valueName));
 
                     reader.Read();
 
                     while (reader.TokenType != JsonToken.EndArray)
                     {
-                        result += string.Format("{0},", reader.Value);
+                        result += string.Format("{0},", HttpUtility.UrlEncode(reader.Value?.ToString()));
 
                         reader.Read();
                     }
@@ -332,7 +334,7 @@ namespace Garbenia.EAC.WebSerializer
 
                 var value = HttpUtility.UrlEncode(reader.Value?.ToString());
 
-                result += string.Format("&{0}.{1}={2}", tokenName, valueName, value);
+                result += string.Format("&{0}.{1}={2}", HttpUtility.UrlEncode(tokenName), HttpUtility.UrlEncode(valueName), value);
             }
             return result;
         }
@@ -357,8 +359,8 @@ namespace Garbenia.EAC.WebSerializer
             // one.
             for (var i = 0; i < args.Length; i += 2)
             {
-                // The args.Length check is always true here, so a trailing "-name" with no value
-                // throws IndexOutOfRange on args[i + 1].
+                // The args.Length check is always true here; a trailing "-name" with no value gets
+                // an empty value.
                 if (args[i].StartsWith("-") && args.Length > i)
                 {
                     if (args[i].Contains('='))
@@ -378,10 +380,12 @@ namespace Garbenia.EAC.WebSerializer
                     else
                     {
                         // A repeated switch name throws from Add.
-                        result.Add(args[i].TrimStart('-'), args[i + 1].TrimStart('='));
+                        result.Add(args[i].TrimStart('-'), args.Length > i + 1 ? args[i + 1].TrimStart('=') : string.Empty);
                     }
                 }
-                else if (args[i].StartsWith("/") && !string.IsNullOrEmpty(args[i + 1]))
+                // A "/name" needs a following value that is not empty; the last argument is a
+                // switch only in its "/name=value" form.
+                else if (args[i].StartsWith("/") && (args.Length > i + 1 ? !string.IsNullOrEmpty(args[i + 1]) : args[i].Contains('=')))
                 {
                     if (args[i].Contains('='))
                     {

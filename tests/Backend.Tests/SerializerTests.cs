@@ -211,6 +211,7 @@ namespace Backend.Tests
             Assert.Equal("a,b", _serializer.Deserialize<DoorQuery>("Name=a,b", SerializeFormat.RequestQuery, false).Name);
             var door = new Item { Name = "door", Child = new Item { Name = "reader", Child = new Item { Name = "sensor" } } };
             Assert.Equal("sensor", _serializer.Deserialize<Item>(_serializer.Serialize(door, SerializeFormat.RequestQuery), SerializeFormat.RequestQuery).Child.Child.Name);
+            Assert.Equal(new List<string> { "a&b=c" }, _serializer.Deserialize<DoorQuery>(_serializer.Serialize(new DoorQuery { Ids = new List<string> { "a&b=c" } }, SerializeFormat.RequestQuery), SerializeFormat.RequestQuery).Ids);
             Assert.Equal("p.Count=1", _serializer.BindRequestQuery("Count=1", "p"));
         }
 
@@ -220,6 +221,8 @@ namespace Backend.Tests
             var query = _serializer.DeserializeCommandLine<DoorQuery>(new[] { "-Name=a=b", "/Count", "3" });
             Assert.Equal("a=b", query.Name);
             Assert.Equal(3, query.Count);
+            Assert.Equal(3, _serializer.DeserializeCommandLine<DoorQuery>(new[] { "-Name", "a", "/Count=3" }).Count);
+            Assert.Equal("", _serializer.DeserializeCommandLine<DoorQuery>(new[] { "-Count", "3", "-Name" }).Name);
             Assert.Contains("\"Ids\": \"1,2\"", _serializer.SerializeDictionary(new Dictionary<object, object> { { "Ids", "1,2" } }, SerializeFormat.Json));
         }
 
