@@ -31,7 +31,8 @@ namespace SsoHelper
     public string GetToken(string username, string password)
     {
       string accessToken = string.Empty;
-      TokenClient tokenClient = new TokenClient(new System.Net.Http.HttpClient(), new TokenClientOptions { Address = SsoConfig.SsoTokenUri, ClientId = SsoConfig.SsoClientId, ClientSecret = SsoConfig.SsoSecret });
+      using var httpClient = new System.Net.Http.HttpClient();
+      TokenClient tokenClient = new TokenClient(httpClient, new TokenClientOptions { Address = SsoConfig.SsoTokenUri, ClientId = SsoConfig.SsoClientId, ClientSecret = SsoConfig.SsoSecret });
       // Blocks on the async call with .Result. A refusal (wrong password or secret) or an
       // unreachable server comes back as an error response with no access token, not an exception.
       var tokenResponse = tokenClient.RequestPasswordTokenAsync(username, password,
