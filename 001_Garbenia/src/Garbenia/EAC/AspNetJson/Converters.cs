@@ -324,7 +324,6 @@ namespace Garbenia.EAC.AspNetJson
                         {
                             value = value + "=" + split[j];
                         }
-                        value.TrimStart('=');
                         result.Add(split[0].TrimStart('/'), value.TrimStart('='));
                         i--;
                     }

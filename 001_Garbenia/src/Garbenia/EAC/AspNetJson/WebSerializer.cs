@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 using System.Collections.Generic;
-using Garbenia.EAC.AspNetJson;
 using Newtonsoft.Json.Serialization;
 
 namespace Garbenia.EAC.AspNetJson
@@ -19,7 +18,7 @@ namespace Garbenia.EAC.AspNetJson
     {
         private JSONNetSerializer _serializer;
         /// <summary>
-        /// Format is stored but nothing shown here reads it; each call takes its format explicitly.
+        /// Format is stored but nothing in this class reads it; each call takes its format explicitly.
         /// </summary>
         private SerializeFormat _format = SerializeFormat.Json;
 
@@ -173,13 +172,13 @@ namespace Garbenia.EAC.AspNetJson
             throw new NotImplementedException("UnwrapRequestQuery not written yet!");
         }
 
-        public string SerializeDictionary(Dictionary<object, object> _controllerInfo, SerializeFormat serializeFormat)
+        public string SerializeDictionary(Dictionary<object, object> data, SerializeFormat serializeFormat)
         {
             // Only JSON is produced; any other format returns this literal text instead of
             // throwing.
             string result = "Unsupported format";
             if (serializeFormat == SerializeFormat.Json) {
-                result = Converters.DictionaryToJson(_controllerInfo);
+                result = Converters.DictionaryToJson(data);
             }
             return result;
         }
