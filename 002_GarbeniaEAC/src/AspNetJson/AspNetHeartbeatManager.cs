@@ -70,8 +70,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
                 using (HttpWebResponse response = (HttpWebResponse)req.GetResponse())
                 using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                 {
-                    string strData = reader.ReadToEnd();
-                    return strData;
+                    return reader.ReadToEnd();
                 }
             }
             catch (Exception ex)

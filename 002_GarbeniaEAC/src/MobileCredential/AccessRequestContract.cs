@@ -34,10 +34,10 @@ namespace Garbenia.EAC.MobileCredential
         /// Id of door to unlock
         /// </servicedoc>
         public int? DoorId { get; set; }
+        public bool DirectionIn { get; set; }
         /// <summary>
         /// Not required here; a value-type zero stands for an unset coordinate.
         /// </summary>
-        public bool DirectionIn { get; set; }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
     }

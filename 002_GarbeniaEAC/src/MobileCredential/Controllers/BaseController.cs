@@ -42,7 +42,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
                         result = string.Format("https://localhost:{0}", port);
                         found = true;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         _log.WarnFormat("No Binding for https");
                     }
@@ -54,7 +54,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
                             var port = webApp.Bindings.First(binding => binding.Protocol.ToLower() == "http").EndPoint.Port;
                             result = string.Format("http://localhost:{0}", port);
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             _log.WarnFormat("No Binding for http");
                         }

@@ -419,8 +419,7 @@ namespace Garbenia.EAC.MobileCredential.Controllers
             GetIASpecifications();
             CookieContainer container = new CookieContainer();
             string r = Http.HttpPost(uri, arguments, container);
-            ExtJsContainer<T> data = new AspNetJson.WebSerializer().Deserialize<ExtJsContainer<T>>(r, SerializeFormat.CamelCase);
-            return data;
+            return new AspNetJson.WebSerializer().Deserialize<ExtJsContainer<T>>(r, SerializeFormat.CamelCase);
         }
 
         /// <summary>
@@ -429,7 +428,6 @@ namespace Garbenia.EAC.MobileCredential.Controllers
         private AspNetJson.AspNetJson CreateApiResponse<T>(T data)
         {
             GetIASpecifications();
-            CookieContainer container = new CookieContainer();
             ApiResponse<T> apiResponse;
             try
             {

@@ -117,7 +117,6 @@ namespace Garbenia.EAC.MobileCredential.Controllers
         public static void GenerateRoutes(ref RouteCollection routes, ref List<HeartbeatUrl> heartbeatUrls)
         {
             Type[] classList = Assembly.GetExecutingAssembly().GetTypes();
-            List<RouteItem> routeList = new List<RouteItem>();
 
             foreach (Type type in classList)
             {
