@@ -229,22 +229,22 @@ namespace IntellimAccess.Api
         protected string GetUri(IntellimAccessCredentials creds, string uri)
         {
             SetCredentials(creds);
-            var Credential = CredentialCache[creds];
-            return Get(uri, Credential.Username, Credential.Password, Credential.Cookies, Credential.Token);
+            var credential = CredentialCache[creds];
+            return Get(uri, credential.Username, credential.Password, credential.Cookies, credential.Token);
         }
 
         protected string PostUri(IntellimAccessCredentials creds, string uri, string arguments = "")
         {
             SetCredentials(creds);
-            var Credential = CredentialCache[creds];
-            return Post(uri, arguments, Credential.Username, Credential.Password, Credential.Cookies, Credential.Token);
+            var credential = CredentialCache[creds];
+            return Post(uri, arguments, credential.Username, credential.Password, credential.Cookies, credential.Token);
         }
 
         protected string PostJson(IntellimAccessCredentials creds, string uri, string arguments = "")
         {
             SetCredentials(creds);
-            var Credential = CredentialCache[creds];
-            return PostJSON(uri, arguments, Credential.Username, Credential.Password, Credential.Cookies, Credential.Token);
+            var credential = CredentialCache[creds];
+            return PostJSON(uri, arguments, credential.Username, credential.Password, credential.Cookies, credential.Token);
         }
 
         internal string PostWithoutLogin(string uri, string arguments, CookieContainer cookies)
@@ -317,7 +317,7 @@ namespace IntellimAccess.Api
 
                 // The raw value is added to the log only when HTML encoding changed it, which
                 // shows the exact input next to the safe form.
-                Log.Warn(message + (string.Equals((encodedUsername), user, StringComparison.OrdinalIgnoreCase) ? "" : " \"" + user + "\""));
+                Log.Warn(message + (string.Equals(encodedUsername, user, StringComparison.OrdinalIgnoreCase) ? "" : " \"" + user + "\""));
                 throw new UnauthorizedException(message);
             }
 
@@ -327,7 +327,7 @@ namespace IntellimAccess.Api
 
                 var message = "Server error " + encoded + ".";
 
-                Log.Warn(message + (string.Equals((encoded), result, StringComparison.OrdinalIgnoreCase) ? "" : " \"" + result + "\""));
+                Log.Warn(message + (string.Equals(encoded, result, StringComparison.OrdinalIgnoreCase) ? "" : " \"" + result + "\""));
 
                 // The server can report missing rights as a server error. Matching this text turns
                 // it into Unauthorized instead of InternalServerException.
@@ -387,7 +387,7 @@ namespace IntellimAccess.Api
         private bool NotFoundError(string result)
         {
             var shortResult = result.ToLower();
-            return shortResult.Contains("404") && shortResult.Contains("not found") ? true : false;
+            return shortResult.Contains("404") && shortResult.Contains("not found");
         }
 
         protected void SetCredentials(IntellimAccessCredentials intellimAccessCredentials)

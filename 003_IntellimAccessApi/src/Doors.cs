@@ -774,9 +774,8 @@ namespace IntellimAccess.Api
 
                 // This posts directly with the cached credential fields and returns the body as
                 // raw bytes, not as a string.
-                var outBuff = PostReturnBytes(address, arguments, cred.Username, cred.Password, cred.Cookies,
+                return PostReturnBytes(address, arguments, cred.Username, cred.Password, cred.Cookies,
                     cred.Token);
-                return outBuff;
             }
             catch (Exception ex)
             {

@@ -108,10 +108,10 @@ namespace IntellimAccess.Api
                 // gives null, which ends the call with an exception before anything is posted.
                 if( (group.Id ?? 0) <= 0 )
                 {
-                    var group2 = GetGroupDetails(creds, group);
+                    var existingGroup = GetGroupDetails(creds, group);
 
                     // This writes the resolved Id back into the caller's GroupModel.
-                    group.Id = group2.Id;
+                    group.Id = existingGroup.Id;
                 }
 
                 var uri = UriBase + "/API/PeopleGroupAPI/Update";

@@ -239,7 +239,7 @@ namespace IntellimAccess.Api
         {
             var requestBuff = new UTF8Encoding().GetBytes(body);
             string rtnData = string.Empty;
-            byte[] responsBytes = null;
+            byte[] responseBytes = null;
             try
             {
                 var httpRequest = (HttpWebRequest)WebRequest.Create(uri);
@@ -288,17 +288,17 @@ namespace IntellimAccess.Api
 
                             // ReadBytes returns an empty array only at end of stream, which ends
                             // the loop. A short chunk is still written.
-                            responsBytes = br.ReadBytes(1024);
-                            while (responsBytes.Length != 0)
+                            responseBytes = br.ReadBytes(1024);
+                            while (responseBytes.Length != 0)
                             {
-                                memStream.Write(responsBytes, 0, responsBytes.Length);
-                                responsBytes = br.ReadBytes(1024);
+                                memStream.Write(responseBytes, 0, responseBytes.Length);
+                                responseBytes = br.ReadBytes(1024);
                             }
                             // Rewinds the buffer so the whole accumulated content is copied out
                             // from the start.
                             memStream.Seek(0, SeekOrigin.Begin);
-                            responsBytes = new Byte[memStream.Length];
-                            memStream.Read(responsBytes, 0, (int)memStream.Length);
+                            responseBytes = new Byte[memStream.Length];
+                            memStream.Read(responseBytes, 0, (int)memStream.Length);
                             memStream.Close();
                             memStream.Dispose();
                         }
@@ -307,7 +307,7 @@ namespace IntellimAccess.Api
                     {
                         rtnData = new StreamReader(stream).ReadToEnd();
                         // Text responses are read and re-encoded as UTF-8.
-                        responsBytes = System.Text.Encoding.UTF8.GetBytes(rtnData);
+                        responseBytes = System.Text.Encoding.UTF8.GetBytes(rtnData);
                     }
                 }
             }
@@ -326,7 +326,7 @@ namespace IntellimAccess.Api
                 webEx.Response?.Close();
             }
 
-            outBytes = responsBytes;
+            outBytes = responseBytes;
             return rtnData;
         }
 

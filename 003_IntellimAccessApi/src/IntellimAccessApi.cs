@@ -140,21 +140,18 @@ namespace IntellimAccess.Api
             Hostname = "localhost";
             WebRoot = "IntelliM";
             Port = "80";
-            Hostname = "localhost";
             UseSSL = false;
         }
 
         private SsoApiConfiguration SsoApiConfigurationFromIAConfig()
         {
-            var config = new SsoApiConfiguration
+            return new SsoApiConfiguration
             {
                 UseSso = Garbenia.EAC.Utilities.Configuration.IntelliMConfigurationProperties.UseSSO,
                 SsoClientId = Garbenia.EAC.Utilities.Configuration.IntelliMConfigurationProperties.SSOApiClientId,
                 SsoTokenUri = Garbenia.EAC.Utilities.Configuration.IntelliMConfigurationProperties.SSOApiTokenUrl,
                 SsoSecret = Garbenia.EAC.Utilities.Configuration.IntelliMConfigurationProperties.SSOApiSecret
             };
-
-            return config;
         }
 
         /// <summary>
@@ -228,11 +225,7 @@ namespace IntellimAccess.Api
                     string uri = keepData.UriBase + "/API/EventsAPI/KeepAlive/?";
                     // The same container is reused on every iteration, so session cookies carry
                     // over between posts.
-                    var cookies = keepData.Cookies;
-
-                    Post(uri, keepData.Credential.Username, keepData.Credential.Password, cookies);
-
-                    keepData.Cookies = cookies;
+                    Post(uri, keepData.Credential.Username, keepData.Credential.Password, keepData.Cookies);
                 } while (!_abortKeepAlive.WaitOne(keepData.Duration * 60 * 1000));
             }
             catch (Exception) { }

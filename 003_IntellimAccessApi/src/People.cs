@@ -38,8 +38,8 @@ namespace IntellimAccess.Api
         
                 Log.Debug($"CreatePerson: '{uri}'");
 
-                var c = CredentialCache[creds];
-                var returnValue = PostJSON(uri, arguments, c.Username, c.Password, c.Cookies, c.Token);
+                var cred = CredentialCache[creds];
+                var returnValue = PostJSON(uri, arguments, cred.Username, cred.Password, cred.Cookies, cred.Token);
 
                 LogTiming(startTime);
 
@@ -152,8 +152,8 @@ namespace IntellimAccess.Api
 
                 SetCredentials(creds);
         
-                var c = CredentialCache[creds];
-                var returnValue = PostJSON(uri, updateEntityString, c.Username, c.Password, c.Cookies, c.Token);
+                var cred = CredentialCache[creds];
+                var returnValue = PostJSON(uri, updateEntityString, cred.Username, cred.Password, cred.Cookies, cred.Token);
 
                 LogTiming(startTime);
 
@@ -348,8 +348,8 @@ namespace IntellimAccess.Api
         
                 Log.Debug($"GetPersonImage: '{uri}', '{arguments}'");
 
-                var c = CredentialCache[creds];
-                var returnValue = PostReturnBytes(uri, arguments, c.Username, c.Password, c.Cookies, c.Token);
+                var cred = CredentialCache[creds];
+                var returnValue = PostReturnBytes(uri, arguments, cred.Username, cred.Password, cred.Cookies, cred.Token);
 
                 LogTiming(startTime);
 
@@ -411,8 +411,8 @@ namespace IntellimAccess.Api
         
                 Log.Debug($"BulkImport: '{uri}', '{arguments}'");
 
-                var c = CredentialCache[creds];
-                var returnValue = PostJSON(uri, arguments, c.Username, c.Password, c.Cookies, c.Token);
+                var cred = CredentialCache[creds];
+                var returnValue = PostJSON(uri, arguments, cred.Username, cred.Password, cred.Cookies, cred.Token);
 
                 LogTiming(startTime);
 
@@ -473,8 +473,8 @@ namespace IntellimAccess.Api
 
                 Log.Debug($"SetPersonImage: '{uri}', '{arguments}'");
 
-                var c = CredentialCache[creds];
-                var returnValue = PostJSON(uri, arguments, c.Username, c.Password, c.Cookies, c.Token);
+                var cred = CredentialCache[creds];
+                var returnValue = PostJSON(uri, arguments, cred.Username, cred.Password, cred.Cookies, cred.Token);
 
                 LogTiming(startTime);
 
@@ -567,8 +567,8 @@ namespace IntellimAccess.Api
 
                 Log.Debug(arguments);
 
-                var c = CredentialCache[creds];
-                PostJSON(uri, arguments, c.Username, c.Password, c.Cookies, c.Token);
+                var cred = CredentialCache[creds];
+                PostJSON(uri, arguments, cred.Username, cred.Password, cred.Cookies, cred.Token);
 
                 LogTiming(startTime);
 

@@ -40,8 +40,8 @@ namespace IntellimAccess.Api
                 AddArgument(ref arguments, "dir", "ASC");
 
                 Log.Debug("GetZonesNamesValues: '" + uri + "', '" + arguments + "'");
-                var c = CredentialCache[creds];
-                var retVal = Post(uri, arguments, c.Username, c.Password, c.Cookies, c.Token);
+                var cred = CredentialCache[creds];
+                var retVal = Post(uri, arguments, cred.Username, cred.Password, cred.Cookies, cred.Token);
                 LogTiming(startTime);
                 return retVal;
             }
@@ -68,13 +68,13 @@ namespace IntellimAccess.Api
                 // message, and no lock request is sent.
                 if (doorIds == null || doorIds.Count == 0)
                 {
-                    var x = ShowZoneIds(zone.ZoneIds);
+                    var zoneIdText = ShowZoneIds(zone.ZoneIds);
                     var model = new SuccessDataErrorsModel()
                     {
                         success = "true",
-                        data = "Zone Id(s) " + x+ " has no associated Doors"
+                        data = "Zone Id(s) " + zoneIdText + " has no associated Doors"
                     };
-                    Log.WarnFormat("ModifyLockStatus found no doors for zone(s) {0}", x);
+                    Log.WarnFormat("ModifyLockStatus found no doors for zone(s) {0}", zoneIdText);
 
                     return Serializer.Serialize(model, Garbenia.EAC.WebSerializer.SerializeFormat.Json);
                 }
@@ -132,8 +132,8 @@ namespace IntellimAccess.Api
                 string uri = UriBase + "/API/ZonesAPI/GetScope";
                 SetCredentials(creds);
                 Log.Debug("GetScope: '" + uri + "'");
-                var c = CredentialCache[creds];
-                var result = Get(uri, c.Username, c.Password, c.Cookies, c.Token);
+                var cred = CredentialCache[creds];
+                var result = Get(uri, cred.Username, cred.Password, cred.Cookies, cred.Token);
                 var retVal = Serializer.Deserialize<ExtJsContainer<ScopeItem>>(result, Garbenia.EAC.WebSerializer.SerializeFormat.Json, true);
 
                 LogTiming(startTime);
@@ -180,8 +180,8 @@ namespace IntellimAccess.Api
 
                 Log.Debug("GetOperatorZones: '" + uri + "'");
                 SetCredentials(creds);
-                var c = CredentialCache[creds];
-                var retVal = Post(uri, arguments, c.Username, c.Password, c.Cookies, c.Token);
+                var cred = CredentialCache[creds];
+                var retVal = Post(uri, arguments, cred.Username, cred.Password, cred.Cookies, cred.Token);
                 LogTiming(startTime);
                 return retVal;
             }
@@ -212,8 +212,8 @@ namespace IntellimAccess.Api
 
                 SetCredentials(creds);
                 Log.Debug("GetDoorsFromZone: '" + uri + "', '" + arguments + "'");
-                var c = CredentialCache[creds];
-                response = Post(uri, arguments, c.Username, c.Password, c.Cookies, c.Token);
+                var cred = CredentialCache[creds];
+                response = Post(uri, arguments, cred.Username, cred.Password, cred.Cookies, cred.Token);
                 LogTiming(startTime);
             }
             catch (Exception ex)
@@ -263,8 +263,7 @@ namespace IntellimAccess.Api
         {
             if (list == null)
                 return string.Empty;
-            var initial = string.Empty;
-            return list.Aggregate(initial, (current, i) => current + (i.ToString() + ",")).TrimEnd(',');
+            return list.Aggregate(string.Empty, (current, i) => current + (i.ToString() + ",")).TrimEnd(',');
         }
         List<int> GetDoorsFromZones(IntellimAccessCredentials creds, List<int> zoneIds)
         {
