@@ -332,22 +332,22 @@ namespace IntellimAccess.Api.Contracts
         /// </summary>
         public List<T> ParseObjectToList<T>(object ambiguousObject)
         {
-            var returnInt = new List<T>();
+            var result = new List<T>();
             if (ambiguousObject == null)
-                return returnInt;
+                return result;
 
             // Doubled quote pairs are stripped first, so an empty JSON string value "" reads as
             // blank instead of failing to parse.
             var cleansedString = ambiguousObject.ToString().Replace("\"\"", "");
             if (string.IsNullOrWhiteSpace(cleansedString))
-                return returnInt;
+                return result;
 
             // Leading whitespace is ignored when deciding whether the text is an array; anything
             // else is parsed as one T and throws if it is not valid.
             if (cleansedString.TrimStart().StartsWith("["))
                 return JsonConvert.DeserializeObject<List<T>>(cleansedString);
-            returnInt.Add(JsonConvert.DeserializeObject<T>(cleansedString));
-            return returnInt;
+            result.Add(JsonConvert.DeserializeObject<T>(cleansedString));
+            return result;
         }
 
     }
