@@ -23,8 +23,6 @@ namespace MobileCredentialMsi
             string folder = session["CA_WEBSITEDIR"];
             string port = session["CA_WEBSITEPORT"];
             string appPoolName = session["CA_APPPOOLNAME"];
-            string webAppName = session["CA_WEBAPPNAME"];
-            string enablessl = session["CA_ENABLESSL"];
 
             session.Log("Creating website {0}", websiteName);
             ServerManager serverManager = new ServerManager();
@@ -67,11 +65,6 @@ namespace MobileCredentialMsi
         public static ActionResult DeleteWebsite(Session session)
         {
             string websiteName = session["CA_WEBSITENAME"];
-            string folder = session["CA_WEBSITEDIR"];
-            string port = session["CA_WEBSITEPORT"];
-            string appPoolName = session["CA_APPPOOLNAME"];
-            string webAppName = session["CA_WEBAPPNAME"];
-            string enablessl = session["CA_ENABLESSL"];
 
             session.Log("Deleting website {0}", websiteName);
             ServerManager serverManager = new ServerManager();
@@ -115,7 +108,7 @@ namespace MobileCredentialMsi
 
             // This runs before the try, so an exception from it is not logged as
             // "SetApplicationPool error" and is not turned into Failure here.
-            CreateAppPoolIfNotExsts(session, appPoolName);
+            CreateAppPoolIfNotExists(session, appPoolName);
 
             ServerManager serverManager = new ServerManager();
             Site site = serverManager.Sites[siteName];
@@ -180,7 +173,7 @@ namespace MobileCredentialMsi
         /// Runs aspnet_regiis -ir, which registers ASP.NET without changing existing script maps.
         /// It runs on every call and does not check whether the named pool already exists.
         /// </summary>
-        private static void CreateAppPoolIfNotExsts(Session session, string appPoolName)
+        private static void CreateAppPoolIfNotExists(Session session, string appPoolName)
         {
             using (CustomAction ca = new Garbenia.Install.CustomAction(Path.Combine(Path.GetTempPath(), "GarbeniaMobileCredential.log")))
             {
@@ -243,7 +236,6 @@ namespace MobileCredentialMsi
                     args = string.Format("set apppool /apppool.name: \"{0}\" /cpu.limit:0", appPoolName);
                     ca.ShellExecute(fileName, args);
 
-                    fileName = Path.Combine(Environment.SystemDirectory, @"inetsrv\appcmd");
                     args = string.Format("set apppool /apppool.name: \"{0}\" /cpu.resetInterval:00.00:00:00", appPoolName);
                     ca.ShellExecute(fileName, args);
 
@@ -305,11 +297,8 @@ namespace MobileCredentialMsi
         public static ActionResult EnableSSL(Session session)
         {
             string websiteName = session["CA_WEBSITENAME"];
-            string folder = session["CA_WEBSITEDIR"];
             string port = session["CA_WEBSITEPORTSSL"];
-            string appPoolName = session["CA_APPPOOLNAME"];
             string webAppName = session["CA_WEBAPPNAME"];
-            string enablessl = session["CA_ENABLESSL"];
 
             session.Log("Modifying SSL for website {0}", websiteName);
             ServerManager serverManager = new ServerManager();
@@ -483,10 +472,10 @@ namespace MobileCredentialMsi
         /// stays one argument. An exception from the launch returns null, and otherwise the store
         /// is searched, after the log is closed, for the certificate selfssl7 added.
         /// </summary>
-        private static X509Certificate2 CreateCertificate(string installDir, string defaultWebSite, string port, StoreName store, string _logfile)
+        private static X509Certificate2 CreateCertificate(string installDir, string defaultWebSite, string port, StoreName store, string logFile)
         {
             var existing = new HashSet<string>(Certificates(StoreLocation.LocalMachine, store).Select(c => c.Thumbprint));
-            using (CustomAction ca = new CustomAction(_logfile))
+            using (CustomAction ca = new CustomAction(logFile))
             {
                 try
                 {
@@ -601,7 +590,7 @@ namespace MobileCredentialMsi
         /// enable-feature call per feature for every other version. Exceptions are logged and still
         /// yield Success.
         /// </summary>
-        private static ActionResult InternalInstallIIS(string _logfile)
+        private static ActionResult InternalInstallIIS(string logFile)
         {
             string text = string.Empty;
 
@@ -622,24 +611,24 @@ namespace MobileCredentialMsi
             {
             }
 
-            using (CustomAction ca = new CustomAction(_logfile))
+            using (CustomAction ca = new CustomAction(logFile))
             {
                 try
                 {
-                    ca.WriteLine("Checking for Internet Information Services...", new object[0]);
+                    ca.WriteLine("Checking for Internet Information Services...");
 
                     if (IISInstalled)
                     {
                         if (OSVersionEx.SystemInfo.Version == OSVersionEx.WindowsVersion.WindowsXP || OSVersionEx.SystemInfo.Version == OSVersionEx.WindowsVersion.WindowsServer2003)
                         {
                             text = "Internet Information Services already installed.";
-                            ca.WriteLine(text, new object[0]);
+                            ca.WriteLine(text);
                             return ActionResult.Success;
                         }
                     }
 
                     text = "Installing Internet Information Services...";
-                    ca.WriteLine(text, new object[0]);
+                    ca.WriteLine(text);
                     string fileName = string.Empty;
                     string args = string.Empty;
 
@@ -654,20 +643,20 @@ namespace MobileCredentialMsi
                         fileName = Path.Combine(Environment.SystemDirectory, @"dism.exe");
                     }
 
-                    // strArray stays null for other versions. The condition below lists the same
+                    // unattend stays null for other versions. The condition below lists the same
                     // six versions, so the template block never sees null.
-                    string[] strArray = null;
+                    string[] unattend = null;
                     if (OSVersionEx.SystemInfo.Version == OSVersionEx.WindowsVersion.Windows8 || OSVersionEx.SystemInfo.Version == OSVersionEx.WindowsVersion.Windows81)
                     {
-                        strArray = _Win8Iis;
+                        unattend = _Win8Iis;
                     }
                     else if (OSVersionEx.SystemInfo.Version == OSVersionEx.WindowsVersion.Windows7 || OSVersionEx.SystemInfo.Version == OSVersionEx.WindowsVersion.WindowsVista)
                     {
-                        strArray = _Win7Iis;
+                        unattend = _Win7Iis;
                     }
                     else if (OSVersionEx.SystemInfo.Version == OSVersionEx.WindowsVersion.WindowsServer2008 || OSVersionEx.SystemInfo.Version == OSVersionEx.WindowsVersion.WindowsServer2008R2)
                     {
-                        strArray = _Server2008Iis;
+                        unattend = _Server2008Iis;
                     }
 
                     if (OSVersionEx.SystemInfo.Version == OSVersionEx.WindowsVersion.Windows8 ||
@@ -685,23 +674,18 @@ namespace MobileCredentialMsi
                             // process, IndexOf returns -1 and the assignment throws
                             // IndexOutOfRangeException. The catch below only logs that, and DISM
                             // still runs against whatever IA_IIS.txt holds.
-                            int index = Array.IndexOf(strArray, "\t\t\t\tprocessorArchitecture=");
+                            int index = Array.IndexOf(unattend, "\t\t\t\tprocessorArchitecture=");
                             // Example: on 64-bit Windows the line becomes
                             // processorArchitecture="amd64", otherwise "x86".
-                            strArray[index] = string.Format("\t\t\t\tprocessorArchitecture=\"{0}\"", new object[]
-						{
-							(!Is64BitOS) ? "x86" : "amd64"
-						});
+                            unattend[index] = string.Format("\t\t\t\tprocessorArchitecture=\"{0}\"",
+                                (!Is64BitOS) ? "x86" : "amd64");
 
-                            index = Array.IndexOf(strArray, "\t\t\t\tversion=");
-                            strArray[index] = string.Format("\t\t\t\tversion=\"{0}\"", new object[]
-						    {
-						    	RegeditVersionNumber
-						    });
+                            index = Array.IndexOf(unattend, "\t\t\t\tversion=");
+                            unattend[index] = string.Format("\t\t\t\tversion=\"{0}\"", RegeditVersionNumber);
 
 
                             TextWriter textWriter = new StreamWriter(tempFile);
-                            foreach (var item in strArray)
+                            foreach (var item in unattend)
                             {
                                 textWriter.WriteLine(item);
                             }
@@ -711,46 +695,38 @@ namespace MobileCredentialMsi
                         }
                         catch (Exception ex)
                         {
-                            text = string.Format("An exception has occurred trying to create the IIS install unattend file: {0}", new object[]
-						    {
-						    	ex.Message
-						    });
-                            ca.WriteLine(text, new object[0]);
+                            text = string.Format("An exception has occurred trying to create the IIS install unattend file: {0}",
+                                ex.Message);
+                            ca.WriteLine(text);
                         }
 
                         // Example: with tempFile %TEMP%\IA_IIS.txt, DISM logs to %TEMP%\IA_IISLog,
                         // which has no extension.
-                        args = string.Format("/online /norestart /logpath:\"{0}\" /apply-unattend:\"{1}\"", new object[]
-					    {
-					    	Path.Combine(Path.GetDirectoryName(tempFile), Path.GetFileNameWithoutExtension(tempFile) + "Log"),
-					    	tempFile
-					    });
+                        args = string.Format("/online /norestart /logpath:\"{0}\" /apply-unattend:\"{1}\"",
+                            Path.Combine(Path.GetDirectoryName(tempFile), Path.GetFileNameWithoutExtension(tempFile) + "Log"),
+                            tempFile);
                     }
                     else
                     {
                         // The /all flag also enables each feature's parent features. A non-zero
                         // result for one name is only logged, and the loop goes on.
                         var items = _Server2012_IIS_List;
-                        int result2 = 0;
+                        int installResult = 0;
                         foreach (var item in items)
                         {
-                            args = string.Format("/online /norestart /logpath:\"{0}\" /enable-feature /featurename:{1} /all", new object[]
-					        {
-					        	Path.Combine(Path.GetDirectoryName(tempFile), Path.GetFileNameWithoutExtension(tempFile) + "Log"),
-                                item
-					        });
+                            args = string.Format("/online /norestart /logpath:\"{0}\" /enable-feature /featurename:{1} /all",
+                                Path.Combine(Path.GetDirectoryName(tempFile), Path.GetFileNameWithoutExtension(tempFile) + "Log"),
+                                item);
 
-                            result2 = ca.ShellExecute(fileName, args, 0);
+                            installResult = ca.ShellExecute(fileName, args, 0);
 
-                            ca.WriteLine("Install Result is {0}", new object[] { result2 });
+                            ca.WriteLine("Install Result is {0}", installResult);
                         }
 
                         // The last call re-enables IIS-WebServer, and only its result decides
                         // Success or Failure below.
-                        args = string.Format("/online /norestart /logpath:\"{0}\" /enable-feature /featurename:IIS-WebServer /all", new object[]
-					    {
-					    	Path.Combine(Path.GetDirectoryName(tempFile), Path.GetFileNameWithoutExtension(tempFile) + "Log")
-					    });
+                        args = string.Format("/online /norestart /logpath:\"{0}\" /enable-feature /featurename:IIS-WebServer /all",
+                            Path.Combine(Path.GetDirectoryName(tempFile), Path.GetFileNameWithoutExtension(tempFile) + "Log"));
                     }
 
                     // A zero result from ShellExecute maps to Success, anything else to Failure.
@@ -758,10 +734,7 @@ namespace MobileCredentialMsi
                 }
                 catch (Exception ex)
                 {
-                    ca.WriteLine("Exception running IIS install: {0}", new object[]
-					{
-						ex.Message
-					});
+                    ca.WriteLine("Exception running IIS install: {0}", ex.Message);
                 }
             }
 
@@ -829,7 +802,6 @@ namespace MobileCredentialMsi
         {
             get
             {
-                string text = string.Empty;
                 Microsoft.Win32.RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\DataAccess");
                 if (registryKey != null)
                 {
@@ -839,13 +811,11 @@ namespace MobileCredentialMsi
                 FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.GetEnvironmentVariable("WINDIR"), "regedit.exe"));
 
                 // Example: regedit.exe with file version parts 6, 1, 7601, 0 gives "6.1.7601.0".
-                return string.Format("{0}.{1}.{2}.{3}", new object[]
-							{
-								versionInfo.FileMajorPart,
-								versionInfo.FileMinorPart,
-								versionInfo.FileBuildPart,
-								versionInfo.FilePrivatePart
-							});
+                return string.Format("{0}.{1}.{2}.{3}",
+                    versionInfo.FileMajorPart,
+                    versionInfo.FileMinorPart,
+                    versionInfo.FileBuildPart,
+                    versionInfo.FilePrivatePart);
             }
         }
 
