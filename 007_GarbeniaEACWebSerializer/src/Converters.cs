@@ -146,8 +146,8 @@ namespace Garbenia.EAC.WebSerializer
                         writer.WritePropertyName(key);
                         writer.WriteStartArray();
 
-                        foreach (var l in list)
-                            writer.WriteValue(l);
+                        foreach (var item in list)
+                            writer.WriteValue(item);
 
                         writer.WriteEndArray();
                     }
@@ -219,7 +219,7 @@ namespace Garbenia.EAC.WebSerializer
         /// </summary>
         internal static string JsonToRequestQuery(string json)
         {
-            var v = string.Empty;
+            var result = string.Empty;
 
             // begin reading json with jsonreader            
             var sr = new StringReader(json);
@@ -242,18 +242,18 @@ namespace Garbenia.EAC.WebSerializer
                 {
                     // Names and array items are URL-encoded; a comma inside an item still reads back
                     // as a separator.
-                    v += string.Format("&{0}=", HttpUtility.UrlEncode(valueName));
+                    result += string.Format("&{0}=", HttpUtility.UrlEncode(valueName));
 
                     reader.Read();
 
                     while (reader.TokenType != JsonToken.EndArray)
                     {
-                        v += string.Format("{0},", HttpUtility.UrlEncode(reader.Value?.ToString()));
+                        result += string.Format("{0},", HttpUtility.UrlEncode(reader.Value?.ToString()));
 
                         reader.Read();
                     }
 
-                    v = v.TrimEnd(',');
+                    result = result.TrimEnd(',');
                     continue;
                 }
 
@@ -264,7 +264,7 @@ namespace Garbenia.EAC.WebSerializer
                 {
                     // Depth 0 is the root object, which adds no key prefix.
                     if (reader.Depth > 0)
-                        v = JsonObjectToRequestQuery(valueName, reader.Depth, v, sr, reader);
+                        result = JsonObjectToRequestQuery(valueName, reader.Depth, result, sr, reader);
 
                     continue;
                 }
@@ -274,10 +274,10 @@ namespace Garbenia.EAC.WebSerializer
 
                 var value = HttpUtility.UrlEncode(reader.Value?.ToString());
 
-                v += string.Format("&{0}={1}", HttpUtility.UrlEncode(valueName), value);
+                result += string.Format("&{0}={1}", HttpUtility.UrlEncode(valueName), value);
             }
 
-            return v.TrimStart('&');
+            return result.TrimStart('&');
         }
 
         /// <summary>
@@ -396,8 +396,6 @@ namespace Garbenia.EAC.WebSerializer
                         {
                             leftoverStrings += "=" + equalsSplit[j];
                         }
-
-                        leftoverStrings.TrimStart('=');
 
                         result.Add(equalsSplit[0].TrimStart('/'), leftoverStrings.TrimStart('='));
                         i -= 1;

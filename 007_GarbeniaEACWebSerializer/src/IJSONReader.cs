@@ -1,8 +1,6 @@
 using System;
 using System.Web;
 
-#pragma warning disable 693
-
 namespace Garbenia.EAC.WebSerializer
 {
     /// <summary>

@@ -228,12 +228,12 @@ namespace Garbenia.EAC.WebSerializer
         /// <summary>
         /// Only JSON is produced; any other format returns the text "Unsupported format".
         /// </summary>
-        public string SerializeDictionary(Dictionary<object, object> _controllerInfo, SerializeFormat serializeFormat)
+        public string SerializeDictionary(Dictionary<object, object> data, SerializeFormat serializeFormat)
         {
             var returnValue = "Unsupported format";
 
             if (serializeFormat == SerializeFormat.Json)
-                returnValue = DictionaryToJson(_controllerInfo);
+                returnValue = DictionaryToJson(data);
 
             return returnValue;
         }
